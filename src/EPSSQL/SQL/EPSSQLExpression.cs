@@ -1,0 +1,458 @@
+namespace ZALVATIA.Data.Core.EPSSQL.SQL
+{
+    using ZALVATIA.Data.Core.EPSSQL.DBObjects;
+    using System;
+    using System.Data;
+
+    public class EPSSQLExpression
+    {
+        private EPSSQLExpression.eSQLStatement _Statement;
+        private string _PropertyName;
+        private object _PropertyValue1;
+        private object _PropertyValue2;
+        private IDbDataParameter _p1;
+        private IDbDataParameter _p2;
+
+        public static EPSSQLExpression EQ(string PropertyName, object Value)
+        {
+            EPSSQLExpression eSQLExpression = new EPSSQLExpression();
+            eSQLExpression._Statement = EPSSQLExpression.eSQLStatement.EQ;
+            eSQLExpression._PropertyName = PropertyName;
+            eSQLExpression._PropertyValue1 = Value;
+            return eSQLExpression;
+        }
+
+        public static EPSSQLExpression NE(string PropertyName, object Value)
+        {
+            EPSSQLExpression eSQLExpression = new EPSSQLExpression();
+            eSQLExpression._Statement = EPSSQLExpression.eSQLStatement.NE;
+            eSQLExpression._PropertyName = PropertyName;
+            eSQLExpression._PropertyValue1 = Value;
+            return eSQLExpression;
+        }
+
+        public static EPSSQLExpression LE(string PropertyName, object Value)
+        {
+            EPSSQLExpression eSQLExpression = new EPSSQLExpression();
+            eSQLExpression._Statement = EPSSQLExpression.eSQLStatement.LE;
+            eSQLExpression._PropertyName = PropertyName;
+            eSQLExpression._PropertyValue1 = Value;
+            return eSQLExpression;
+        }
+
+        public static EPSSQLExpression LT(string PropertyName, object Value)
+        {
+            EPSSQLExpression eSQLExpression = new EPSSQLExpression();
+            eSQLExpression._Statement = EPSSQLExpression.eSQLStatement.LT;
+            eSQLExpression._PropertyName = PropertyName;
+            eSQLExpression._PropertyValue1 = Value;
+            return eSQLExpression;
+        }
+
+        public static EPSSQLExpression GE(string PropertyName, object Value)
+        {
+            EPSSQLExpression eSQLExpression = new EPSSQLExpression();
+            eSQLExpression._Statement = EPSSQLExpression.eSQLStatement.GE;
+            eSQLExpression._PropertyName = PropertyName;
+            eSQLExpression._PropertyValue1 = Value;
+            return eSQLExpression;
+        }
+
+        public static EPSSQLExpression GT(string PropertyName, object Value)
+        {
+            EPSSQLExpression eSQLExpression = new EPSSQLExpression();
+            eSQLExpression._Statement = EPSSQLExpression.eSQLStatement.GT;
+            eSQLExpression._PropertyName = PropertyName;
+            eSQLExpression._PropertyValue1 = Value;
+            return eSQLExpression;
+        }
+
+        public static EPSSQLExpression LIKE(string PropertyName, object Value)
+        {
+            EPSSQLExpression eSQLExpression = new EPSSQLExpression();
+            eSQLExpression._Statement = EPSSQLExpression.eSQLStatement.LIKE;
+            eSQLExpression._PropertyName = PropertyName;
+            eSQLExpression._PropertyValue1 = Value;
+            return eSQLExpression;
+        }
+
+        public static EPSSQLExpression BTW(string PropertyName, object Value1, object Value2)
+        {
+            EPSSQLExpression eSQLExpression = new EPSSQLExpression();
+            eSQLExpression._Statement = EPSSQLExpression.eSQLStatement.BTW;
+            eSQLExpression._PropertyName = PropertyName;
+            eSQLExpression._PropertyValue1 = Value1;
+            eSQLExpression._PropertyValue2 = Value2;
+            return eSQLExpression;
+        }
+
+        private bool predicateMapperField(EPSSQLMapperField Field)
+        {
+            if (Field.Alias == this._PropertyName)
+                return true;
+            else
+                return false;
+        }
+
+        internal string getSQLString(EPSSQLMapper Mapper, eDBTipo DBTipo)
+        {
+            string str1 = "";
+            string str2 = "";
+            switch (this._Statement)
+            {
+                case EPSSQLExpression.eSQLStatement.EQ:
+                    str2 = " = ";
+                    break;
+                case EPSSQLExpression.eSQLStatement.NE:
+                    str2 = " <> ";
+                    break;
+                case EPSSQLExpression.eSQLStatement.LE:
+                    str2 = " <= ";
+                    break;
+                case EPSSQLExpression.eSQLStatement.LT:
+                    str2 = " < ";
+                    break;
+                case EPSSQLExpression.eSQLStatement.GE:
+                    str2 = " >= ";
+                    break;
+                case EPSSQLExpression.eSQLStatement.GT:
+                    str2 = " > ";
+                    break;
+                case EPSSQLExpression.eSQLStatement.LIKE:
+                    str2 = " LIKE ";
+                    break;
+                case EPSSQLExpression.eSQLStatement.BTW:
+                    str2 = " BETWEEN ";
+                    break;
+            }
+            string str3 = Mapper == null ? this._PropertyName : Mapper.nameAsSQLColumn(this._PropertyName);
+            switch ((Mapper == null ? this._PropertyValue1.GetType() : Mapper.Fields.Find(new Predicate<EPSSQLMapperField>(this.predicateMapperField)).Type).Name)
+            {
+                case "Boolean":
+                    object[] objArray1 = new object[] { str3, str2, (bool)this._PropertyValue1 ? 1 : 0 };
+                    str1 = string.Format("({0}{1}{2})", objArray1);
+                    break;
+                case "DateTime":
+                    switch (this._Statement)
+                    {
+                        case EPSSQLExpression.eSQLStatement.EQ:
+                            switch (DBTipo)
+                            {
+                                case eDBTipo.SQL_SERVER:
+                                    object[] objArray2 = new object[] { str3, str2, string.Format("{0:dd/MM/yyyy}", this._PropertyValue1) };
+                                    str1 = string.Format("{0}{1}CONVERT(DATETIME,'{2}',103)", objArray2);
+                                    break;
+                                case eDBTipo.MS_ACCESS:
+                                    object[] objArray3 = new object[] { str3, str2, string.Format("{0:MM/dd/yyyy}", this._PropertyValue1) };
+                                    str1 = string.Format("{0}{1}#{2}#", objArray3);
+                                    break;
+                            }
+                            break;
+                        case EPSSQLExpression.eSQLStatement.LT:
+                            if (DBTipo == eDBTipo.MS_ACCESS)
+                            {
+                                object[] objArray4 = new object[] { str3, str2, string.Format("{0:MM/dd/yyyy}", this._PropertyValue1) };
+                                str1 = string.Format("{0}{1}#{2}#", objArray4);
+                            }
+                            break;
+                        case EPSSQLExpression.eSQLStatement.BTW:
+                            if (DBTipo == eDBTipo.MS_ACCESS)
+                            {
+                                str1 = string.Format("{0}{1}#{2}# AND #{3}#", new object[] { str3, str2, string.Format("{0:MM/dd/yyyy}", this._PropertyValue1), string.Format("{0:MM/dd/yyyy}", this._PropertyValue2) });
+                            }
+
+                            break;
+                    }
+                    break;
+                case "DBNull":
+                    str1 = string.Format("({0} {1} IS NULL)", (object)str3, this._Statement.Equals((object)EPSSQLExpression.eSQLStatement.EQ) ? (object)"" : (object)"NOT");
+                    break;
+                case "Byte":
+                case "Decimal":
+                case "Int16":
+                case "Int32":
+                case "Int64":
+                    object[] objArray5 = new object[] { str3, str2, this._PropertyValue1 };
+                    str1 = string.Format("({0}{1}{2})", objArray5);
+                    break;
+                case "String":
+                    switch (this._Statement)
+                    {
+                        case EPSSQLExpression.eSQLStatement.EQ:
+                        case EPSSQLExpression.eSQLStatement.NE:
+                            object[] objArray6 = new object[] { str3, str2, Convert.ToString(this._PropertyValue1).Replace("'", "''") };
+                            str1 = string.Format("({0}{1}'{2}')", objArray6);
+                            break;
+
+                        case EPSSQLExpression.eSQLStatement.LIKE:
+                            object[] objArray7 = new object[] { str3, str2, Convert.ToString(this._PropertyValue1).Replace("'", "''") };
+                            str1 = string.Format("({0}{1}'%{2}%')", objArray7);
+                            break;
+                    }
+                    break;
+            }
+            return str1;
+        }
+
+        public string getSQLString(eDBTipo DBTipo)
+        {
+            string str1 = "";
+            string str2 = "";
+            switch (this._Statement)
+            {
+                case EPSSQLExpression.eSQLStatement.EQ:
+                    str2 = " = ";
+                    break;
+                case EPSSQLExpression.eSQLStatement.NE:
+                    str2 = " <> ";
+                    break;
+                case EPSSQLExpression.eSQLStatement.LE:
+                    str2 = " <= ";
+                    break;
+                case EPSSQLExpression.eSQLStatement.LT:
+                    str2 = " < ";
+                    break;
+                case EPSSQLExpression.eSQLStatement.GE:
+                    str2 = " >= ";
+                    break;
+                case EPSSQLExpression.eSQLStatement.GT:
+                    str2 = " > ";
+                    break;
+                case EPSSQLExpression.eSQLStatement.LIKE:
+                    str2 = " LIKE ";
+                    break;
+                case EPSSQLExpression.eSQLStatement.BTW:
+                    str2 = " BETWEEN ";
+                    break;
+            }
+            switch (this._PropertyValue1.GetType().Name)
+            {
+                case "Boolean":
+                    object[] objArray1 = new object[] { this._PropertyName, str2, (bool)this._PropertyValue1 ? 1 : 0 };
+                    str1 = string.Format("({0}{1}{2})", objArray1);
+                    break;
+                case "DateTime":
+                    switch (this._Statement)
+                    {
+                        case EPSSQLExpression.eSQLStatement.EQ:
+                            switch (DBTipo)
+                            {
+                                case eDBTipo.SQL_SERVER:
+                                    str1 = string.Format("{0}{1}CONVERT(DATETIME,'{2}',103)", this._PropertyName, str2, string.Format("{0:dd/MM/yyyy}", this._PropertyValue1));
+                                    break;
+                                case eDBTipo.MS_ACCESS:
+                                    str1 = string.Format("{0}{1}#{2}#", this._PropertyName, str2, string.Format("{0:MM/dd/yyyy}", this._PropertyValue1));
+                                    break;
+                            }
+                            break;
+                        case EPSSQLExpression.eSQLStatement.LT:
+                            if (DBTipo == eDBTipo.MS_ACCESS)
+                            {
+                                str1 = string.Format("{0}{1}#{2}#", this._PropertyName, str2, string.Format("{0:MM/dd/yyyy}", this._PropertyValue1));
+                            }
+
+                            break;
+                        case EPSSQLExpression.eSQLStatement.BTW:
+                            if (DBTipo == eDBTipo.MS_ACCESS)
+                            {
+                                str1 = string.Format("{0}{1}#{2}# AND #{3}#", new object[] { this._PropertyName, str2, string.Format("{0:MM/dd/yyyy}", this._PropertyValue1), string.Format("{0:MM/dd/yyyy}", this._PropertyValue2) });
+                            }
+
+                            break;
+                    }
+                    break;
+                case "DBNull":
+                    str1 = string.Format("({0} {1} IS NULL)", (object)this._PropertyName, this._Statement.Equals((object)EPSSQLExpression.eSQLStatement.EQ) ? (object)"" : (object)"NOT");
+                    break;
+                case "Byte":
+                case "Decimal":
+                case "Int16":
+                case "Int32":
+                case "Int64":
+                    object[] objArray2 = new object[] { this._PropertyName, str2, this._PropertyValue1 };
+                    str1 = string.Format("({0}{1}{2})", objArray2);
+                    break;
+                case "String":
+                    switch (this._Statement)
+                    {
+                        case EPSSQLExpression.eSQLStatement.EQ:
+                        case EPSSQLExpression.eSQLStatement.NE:
+                            object[] objArray3 = new object[] { this._PropertyName, str2, Convert.ToString(this._PropertyValue1).Replace("'", "''") };
+                            str1 = string.Format("({0}{1}'{2}')", objArray3);
+                            break;
+
+                        case EPSSQLExpression.eSQLStatement.LIKE:
+                            object[] objArray4 = new object[] { this._PropertyName, str2, Convert.ToString(this._PropertyValue1).Replace("'", "''") };
+                            str1 = string.Format("({0}{1}'%{2}%')", objArray4);
+                            break;
+                    }
+                    break;
+            }
+            return str1;
+        }
+
+        internal void createSQLParameters(EPSSQLMapper Mapper, IDbCommand cmd)
+        {
+            if (this._PropertyValue1 != DBNull.Value)
+            {
+                string str = Mapper == null ? this._PropertyName : Mapper.nameAsSQLColumnAlias(this._PropertyName);
+                Type type = Mapper == null ? this._PropertyValue1.GetType() : Mapper.Fields.Find(new Predicate<EPSSQLMapperField>(this.predicateMapperField)).Type;
+                this._p1 = cmd.CreateParameter();
+                this._p2 = (IDbDataParameter)null;
+                for (int index = 1; index <= 5; ++index)
+                {
+                    if (!cmd.Parameters.Contains(string.Format("@{0}_{1}", (object)str, (object)index)))
+                    {
+                        str = string.Format("@{0}_{1}", (object)str, (object)index);
+                        break;
+                    }
+                }
+                if (this._Statement == EPSSQLExpression.eSQLStatement.BTW)
+                    this._p1.ParameterName = string.Format("@{0}_{1}", (object)str, (object)"FROM");
+                else
+                    this._p1.ParameterName = string.Format("{0}", (object)str);
+                switch (type.Name)
+                {
+                    case "Boolean":
+                        this._p1.DbType = DbType.Boolean;
+                        this._p1.Size = 1;
+                        break;
+                    case "DateTime":
+                        this._p1.DbType = DbType.DateTime;
+                        this._PropertyValue1 = (object)DateTime.Parse(this._PropertyValue1.ToString());
+                        break;
+                    case "Decimal":
+                        this._p1.DbType = DbType.Decimal;
+                        break;
+                    case "Int16":
+                        this._p1.DbType = DbType.Int16;
+                        this._p1.Size = 2;
+                        break;
+                    case "Int32":
+                        this._p1.DbType = DbType.Int32;
+                        this._p1.Size = 4;
+                        break;
+                    case "Int64":
+                        this._p1.DbType = DbType.Int64;
+                        this._p1.Size = 8;
+                        break;
+                    case "String":
+                        this._p1.DbType = DbType.String;
+                        break;
+                }
+                this._p1.Value = this._PropertyValue1;
+                cmd.Parameters.Add((object)this._p1);
+
+                if (this._Statement == EPSSQLExpression.eSQLStatement.BTW)
+                {
+                    this._p2 = cmd.CreateParameter();
+                    this._p2.ParameterName = string.Format("@{0}_{1}", (object)str, (object)"TO");
+                    this._p2.DbType = this._p1.DbType;
+                    this._p2.Size = this._p1.Size;
+                    this._p2.Value = this._PropertyValue2;
+                    cmd.Parameters.Add((object)this._p2);
+                }
+            }
+        }
+
+        internal string getParamSQLString(EPSSQLMapper Mapper)
+        {
+            string str1 = "";
+            string str2 = "";
+            switch (this._Statement)
+            {
+                case EPSSQLExpression.eSQLStatement.EQ:
+                    str2 = " = ";
+                    break;
+                case EPSSQLExpression.eSQLStatement.NE:
+                    str2 = " <> ";
+                    break;
+                case EPSSQLExpression.eSQLStatement.LE:
+                    str2 = " <= ";
+                    break;
+                case EPSSQLExpression.eSQLStatement.LT:
+                    str2 = " < ";
+                    break;
+                case EPSSQLExpression.eSQLStatement.GE:
+                    str2 = " >= ";
+                    break;
+                case EPSSQLExpression.eSQLStatement.GT:
+                    str2 = " > ";
+                    break;
+                case EPSSQLExpression.eSQLStatement.LIKE:
+                    str2 = " LIKE ";
+                    break;
+                case EPSSQLExpression.eSQLStatement.BTW:
+                    str2 = " BETWEEN ";
+                    break;
+            }
+            string str3 = Mapper == null ? this._PropertyName : Mapper.nameAsSQLColumn(this._PropertyName);
+            Type type = Mapper == null ? this._PropertyValue1.GetType() : Mapper.Fields.Find(new Predicate<EPSSQLMapperField>(this.predicateMapperField)).Type;
+            if (this._PropertyValue1 != DBNull.Value)
+            {
+                switch (type.Name)
+                {
+                    case "Boolean":
+                        object[] objArray1 = new object[] { str3, str2, this._p1.ParameterName };
+                        str1 = string.Format("({0}{1}{2})", objArray1);
+                        break;
+                    case "DateTime":
+                    case "Decimal":
+                    case "Int16":
+                    case "Int32":
+                    case "Int64":
+                        switch (this._Statement)
+                        {
+                            case EPSSQLExpression.eSQLStatement.EQ:
+                            case EPSSQLExpression.eSQLStatement.NE:
+                            case EPSSQLExpression.eSQLStatement.LE:
+                            case EPSSQLExpression.eSQLStatement.LT:
+                            case EPSSQLExpression.eSQLStatement.GE:
+                            case EPSSQLExpression.eSQLStatement.GT:
+                                object[] objArray2 = new object[] { str3, str2, this._p1.ParameterName };
+                                str1 = string.Format("({0}{1}{2})", objArray2);
+                                break;
+
+                            case EPSSQLExpression.eSQLStatement.BTW:
+                                object[] objArray3 = new object[] { str3, str2, this._p1.ParameterName, this._p2.ParameterName };
+                                str1 = string.Format("({0}{1}{2} AND {3})", objArray3);
+                                break;
+                        }
+                        break;
+                    case "String":
+                        switch (this._Statement)
+                        {
+                            case EPSSQLExpression.eSQLStatement.EQ:
+                            case EPSSQLExpression.eSQLStatement.NE:
+                                object[] objArray4 = new object[] { str3, str2, this._p1.ParameterName };
+                                str1 = string.Format("({0}{1}{2})", objArray4);
+                                break;
+
+                            case EPSSQLExpression.eSQLStatement.LIKE:
+                                object[] objArray5 = new object[] { str3, str2, this._p1.ParameterName };
+                                str1 = string.Format("({0}{1}'%'+{2}+'%')", objArray5);
+                                break;
+                        }
+
+                        break;
+                }
+            }
+            else
+                str1 = string.Format("({0} IS {1}NULL)", str3, this._Statement.Equals((object)EPSSQLExpression.eSQLStatement.EQ) ? (object)string.Empty : (object)"NOT ");
+
+            return str1;
+        }
+
+        private enum eSQLStatement
+        {
+            EQ,
+            NE,
+            LE,
+            LT,
+            GE,
+            GT,
+            LIKE,
+            BTW,
+        }
+    }
+}
