@@ -103,6 +103,53 @@ namespace ZALVATIA.Data.Core.Extensions
         }
 
         /// <summary>
+        /// Inserts the entity when no stored row has its key, else updates it. An IEPSEntityExtended
+        /// gets its insert stamps on insert, keeps the stored ones on update, and gets its update
+        /// stamps on every save; the user stamps only for an authenticated user.
+        /// </summary>
+        private static async Task<T> Save<T>(DbSet<T> set, T entity, bool savechanges) where T : ZALVATIAEntityBase
+        {
+            T tmp_objt = default;
+            if (GetKeyValues(set, entity) != null)
+                tmp_objt = await set.FindAsync(GetKeyValues(set, entity).Values.ToArray());
+
+            _ = StaticServicesResolver.TryResolve(out IHttpContextAccessor _httpContextAccessor);
+            IAuthIdentity _authIdentity = _httpContextAccessor?.GetZALVATIAIdentity() ?? new AuthIdentity();
+            if (tmp_objt == null)
+            {
+                set.Add(entity);
+                if (entity is IEPSEntityExtended entityExtended)
+                {
+                    if (_authIdentity.IsAuthenticated)
+                    {
+                        entityExtended.DBUSERINS = _authIdentity.User.Username;
+                        entityExtended.DBUSERUPD = _authIdentity.User.Username;
+                    }
+                    entityExtended.DBDATEINS = DateTime.Now;
+                    entityExtended.DBDATEUPD = entityExtended.DBDATEINS;
+                }
+            }
+            else
+            {
+                if (entity is IEPSEntityExtended entityExtended && tmp_objt is IEPSEntityExtended dbEntityExtended)
+                {
+                    entityExtended.DBUSERINS = dbEntityExtended.DBUSERINS;
+                    entityExtended.DBDATEINS = dbEntityExtended.DBDATEINS;
+                    if (_authIdentity.IsAuthenticated)
+                        entityExtended.DBUSERUPD = _authIdentity.User.Username;
+                    entityExtended.DBDATEUPD = DateTime.Now;
+                }
+                GetDbContext(set).Entry(tmp_objt).State = EntityState.Detached;
+                set.Add(entity);
+                GetDbContext(set).Entry(entity).State = EntityState.Modified;
+            }
+
+            if (savechanges)
+                GetDbContext(set).SaveChanges();
+            return entity;
+        }
+
+        /// <summary>
         ///     Questo metodo di estensione cancella un oggetto dal database ( non serve chiamarlo immediatamente
         ///     può essere chiamato una volta simulando l' UNIT OF WORK )
         /// </summary>

@@ -211,7 +211,7 @@ namespace ZALVATIA.Data.Core.EF.SQL
                     }
                     break;
                 case "DBNull":
-                    strret = string.Format("({0} {1} IS NULL)", this._PropertyName, this._Statement.Equals(eSQLStatement.EQ) ? "" : "NOT");
+                    strret = string.Format("({0} IS {1} NULL)", this._PropertyName, this._Statement.Equals(eSQLStatement.EQ) ? "" : "NOT");
                     break;
             }
             return strret;

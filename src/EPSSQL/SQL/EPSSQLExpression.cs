@@ -165,7 +165,7 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
                     }
                     break;
                 case "DBNull":
-                    str1 = string.Format("({0} {1} IS NULL)", (object)str3, this._Statement.Equals((object)EPSSQLExpression.eSQLStatement.EQ) ? (object)"" : (object)"NOT");
+                    str1 = string.Format("({0} IS {1} NULL)", (object)str3, this._Statement.Equals((object)EPSSQLExpression.eSQLStatement.EQ) ? (object)"" : (object)"NOT");
                     break;
                 case "Byte":
                 case "Decimal":
@@ -262,7 +262,7 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
                     }
                     break;
                 case "DBNull":
-                    str1 = string.Format("({0} {1} IS NULL)", (object)this._PropertyName, this._Statement.Equals((object)EPSSQLExpression.eSQLStatement.EQ) ? (object)"" : (object)"NOT");
+                    str1 = string.Format("({0} IS {1} NULL)", (object)this._PropertyName, this._Statement.Equals((object)EPSSQLExpression.eSQLStatement.EQ) ? (object)"" : (object)"NOT");
                     break;
                 case "Byte":
                 case "Decimal":

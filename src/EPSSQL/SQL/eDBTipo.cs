@@ -6,7 +6,8 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
         SQL_SERVER2012 = 1,
         MS_ACCESS = 2,
         MYSQL = 3,
-        SQLITE = 4
+        SQLITE = 4,
+        SQL_SERVER2016 = 5
     }
 
     public enum eDBTipoRisultato

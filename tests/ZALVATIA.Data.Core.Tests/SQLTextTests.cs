@@ -1,0 +1,35 @@
+using System;
+using Xunit;
+using ZALVATIA.Data.Core.EF.SQL;
+using ZALVATIA.Data.Core.EPSSQL.SQL;
+
+namespace ZALVATIA.Data.Core.Tests
+{
+    public class SQLTextTests
+    {
+        [Fact]
+        public void EFSQLExpression_and_EFSQLOrder_write_filter_and_order_text()
+        {
+            Assert.Equal("(Name = 'O''Brien')", EFSQLExpression.EQ("Name", "O'Brien").getSQLString(eSQLDBServerType.SQL_SERVER2012));
+            Assert.Equal("(Name LIKE '%ab%')", EFSQLExpression.LIKE("Name", "ab").getSQLString(eSQLDBServerType.SQL_SERVER2012));
+            Assert.Equal("(Qty >= 3)", EFSQLExpression.GE("Qty", 3).getSQLString(eSQLDBServerType.SQL_SERVER2012));
+            Assert.Equal("(Active <> 1)", EFSQLExpression.NE("Active", true).getSQLString(eSQLDBServerType.SQL_SERVER2012));
+            Assert.Equal("(Note IS NOT NULL)", EFSQLExpression.NE("Note", DBNull.Value).getSQLString(eSQLDBServerType.SQL_SERVER2012));
+            Assert.Equal("Day = CONVERT(DATETIME,'02/01/2024',103)", EFSQLExpression.EQ("Day", new DateTime(2024, 1, 2)).getSQLString(eSQLDBServerType.SQL_SERVER2012));
+            Assert.Equal("Day BETWEEN #01/02/2024# AND #01/31/2024#", EFSQLExpression.BTW("Day", new DateTime(2024, 1, 2), new DateTime(2024, 1, 31)).getSQLString(eSQLDBServerType.MS_ACCESS));
+            Assert.Equal("Name DESC", EFSQLOrder.Order("Name", EFSQLOrder.eOrderType.DESC).getSQL());
+        }
+
+        [Fact]
+        public void EPSSQLExpression_writes_filter_text_without_a_mapper()
+        {
+            Assert.Equal("(Name = 'O''Brien')", EPSSQLExpression.EQ("Name", "O'Brien").getSQLString(eDBTipo.SQL_SERVER2012));
+            Assert.Equal("(Name LIKE '%ab%')", EPSSQLExpression.LIKE("Name", "ab").getSQLString(eDBTipo.SQL_SERVER2012));
+            Assert.Equal("(Qty < 3)", EPSSQLExpression.LT("Qty", 3).getSQLString(eDBTipo.SQL_SERVER2012));
+            Assert.Equal("(Active = 0)", EPSSQLExpression.EQ("Active", false).getSQLString(eDBTipo.SQL_SERVER2012));
+            Assert.Equal("(Note IS NOT NULL)", EPSSQLExpression.NE("Note", DBNull.Value).getSQLString(eDBTipo.SQL_SERVER2012));
+            Assert.Equal("Day = CONVERT(DATETIME,'02/01/2024',103)", EPSSQLExpression.EQ("Day", new DateTime(2024, 1, 2)).getSQLString(eDBTipo.SQL_SERVER));
+            Assert.Equal("Day < #01/02/2024#", EPSSQLExpression.LT("Day", new DateTime(2024, 1, 2)).getSQLString(eDBTipo.MS_ACCESS));
+        }
+    }
+}
