@@ -23,6 +23,7 @@ namespace SqlServerStandIn
     {
         private static readonly Regex ExecForm = new Regex(@"^\s*EXEC\s+(?:\[[^\]]*\]\.)*\[([^\]]*)\]\s+'((?:[^']|'')*)'\s*,\s*'((?:[^']|'')*)'\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
         private static readonly Regex PagingForm = new Regex(@"OFFSET\s+(\S+)\s+ROWS\s+FETCH\s+NEXT\s+(\S+)\s+ROWS\s+ONLY", RegexOptions.IgnoreCase);
+        private static readonly Regex DateForm = new Regex(@"CONVERT\(DATETIME,'(\d\d)/(\d\d)/(\d{4})',103\)", RegexOptions.IgnoreCase);
         // String literals are matched only to be left as they are.
         private static readonly Regex Tokens = new Regex(@"'(?:[^']|'')*'|\+|@@?\w+|\[[^\]]*\]\.(?=\[)|SCOPE_IDENTITY\(\)", RegexOptions.IgnoreCase);
         private static readonly DateTime BaseDate = new DateTime(1900, 1, 1);
@@ -300,6 +301,7 @@ namespace SqlServerStandIn
         /// <summary>
         /// The T-SQL forms ZALVATIA.Data.Core sends, in SQLite's terms: EXEC [schema].[name] 'where',
         /// 'order' selects from the table or view of that name; OFFSET/FETCH becomes LIMIT/OFFSET;
+        /// CONVERT(DATETIME,'dd/MM/yyyy',103) is that date as SQLite holds a DateTime;
         /// + concatenates strings; SCOPE_IDENTITY() is last_insert_rowid(); the schema prefix goes;
         /// parameters get names SQLite accepts (SqlClient's may begin with @@).
         /// </summary>
@@ -312,6 +314,7 @@ namespace SqlServerStandIn
                 sql = $"SELECT * FROM [{exec.Groups[1].Value}]" + (where.Length > 0 ? " WHERE " + where : "") + (order.Length > 0 ? " ORDER BY " + order : "");
             }
             sql = PagingForm.Replace(sql, "LIMIT $2 OFFSET $1");
+            sql = DateForm.Replace(sql, "'$3-$2-$1 00:00:00'");
             return Tokens.Replace(sql, m => m.Value[0] switch
             {
                 '\'' => m.Value,

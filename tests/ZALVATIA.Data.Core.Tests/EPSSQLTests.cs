@@ -17,7 +17,8 @@ namespace ZALVATIA.Data.Core.Tests
             new EPSSQLMapperField("ART_ID", "ID", typeof(int)),
             new EPSSQLMapperField("ART_NOME", "Nome", typeof(string)),
             new EPSSQLMapperField("ART_PREZZO", "Prezzo", typeof(decimal)),
-            new EPSSQLMapperField("ART_DEL", "DBDEL", typeof(bool)));
+            new EPSSQLMapperField("ART_DEL", "DBDEL", typeof(bool)),
+            new EPSSQLMapperField("ART_DATA", "Data", typeof(DateTime)));
 
         public Articolo() : base(ArticoloMapper)
         {
@@ -47,8 +48,8 @@ namespace ZALVATIA.Data.Core.Tests
             {
                 db.Open();
                 SqliteCommand cmd = db.CreateCommand();
-                cmd.CommandText = "CREATE TABLE ARTICOLI (ART_ID INTEGER PRIMARY KEY AUTOINCREMENT, ART_NOME NVARCHAR(50) NOT NULL, ART_PREZZO DECIMAL(10,2), ART_DEL BIT);"
-                    + "CREATE VIEW vArticoli AS SELECT ART_ID AS ID, ART_NOME AS Nome, ART_PREZZO AS Prezzo FROM ARTICOLI";
+                cmd.CommandText = "CREATE TABLE ARTICOLI (ART_ID INTEGER PRIMARY KEY AUTOINCREMENT, ART_NOME NVARCHAR(50) NOT NULL, ART_PREZZO DECIMAL(10,2), ART_DEL BIT, ART_DATA DATETIME);"
+                    + "CREATE VIEW vArticoli AS SELECT ART_ID AS ID, ART_NOME AS Nome, ART_PREZZO AS Prezzo, ART_DATA AS Data FROM ARTICOLI";
                 cmd.ExecuteNonQuery();
             }
             _server = new TdsServer("Data Source=" + _file);
@@ -145,10 +146,17 @@ namespace ZALVATIA.Data.Core.Tests
         [Fact]
         public void LoadFromAS_returns_the_procedures_rows_trimmed_or_the_error()
         {
-            Seed("a  ", "b  ", "c");
+            Seed("a  ", "b  ", "c", "d");
+            EPSSQLCollection all = _bo.carica();
+            all[1]["Data"] = all[3]["Data"] = new DateTime(1990, 3, 7);
+            all[2]["Data"] = new DateTime(1990, 3, 8);
+            Assert.Equal(4, _bo.salva(all));
+            List<EPSSQLOrder> orders = new List<EPSSQLOrder> { EPSSQLOrder.Order("Prezzo", EPSSQLOrder.eOrderType.DESC) };
 
-            EPSSQLCollection rows = _bo.LoadFromAS("dbo.vArticoli", new List<EPSSQLExpression> { EPSSQLExpression.GE("Prezzo", 2), EPSSQLExpression.NE("Nome", DBNull.Value) }, new List<EPSSQLOrder> { EPSSQLOrder.Order("Prezzo", EPSSQLOrder.eOrderType.DESC) });
-            Assert.Equal(new[] { "c", "b" }, Names(rows));
+            EPSSQLCollection rows = _bo.LoadFromAS("dbo.vArticoli", new List<EPSSQLExpression> { EPSSQLExpression.GE("Prezzo", 2), EPSSQLExpression.NE("Nome", DBNull.Value) }, orders);
+            Assert.Equal(new[] { "d", "c", "b" }, Names(rows));
+            Assert.Equal(new[] { "d", "b" }, Names(_bo.LoadFromAS("vArticoli", new List<EPSSQLExpression> { EPSSQLExpression.EQ("Data", new DateTime(1990, 3, 7)) }, orders)));
+            Assert.Equal(new[] { "c", "b" }, Names(_bo.LoadFromAS("vArticoli", new List<EPSSQLExpression> { EPSSQLExpression.BTW("Prezzo", 2, 3) }, orders)));
 
             rows = _bo.LoadFromAS("vArticoli", new List<EPSSQLExpression> { EPSSQLExpression.EQ("Missing", 1) }, null);
             Assert.Contains("no such column: Missing", (string)Assert.Single(rows)["RESULT"]);

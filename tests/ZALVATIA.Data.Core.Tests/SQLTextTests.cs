@@ -13,6 +13,7 @@ namespace ZALVATIA.Data.Core.Tests
             Assert.Equal("(Name = 'O''Brien')", EFSQLExpression.EQ("Name", "O'Brien").getSQLString(eSQLDBServerType.SQL_SERVER2012));
             Assert.Equal("(Name LIKE '%ab%')", EFSQLExpression.LIKE("Name", "ab").getSQLString(eSQLDBServerType.SQL_SERVER2012));
             Assert.Equal("(Qty >= 3)", EFSQLExpression.GE("Qty", 3).getSQLString(eSQLDBServerType.SQL_SERVER2012));
+            Assert.Equal("(Pages BETWEEN 100 AND 500)", EFSQLExpression.BTW("Pages", 100, 500).getSQLString(eSQLDBServerType.SQL_SERVER));
             Assert.Equal("(Active <> 1)", EFSQLExpression.NE("Active", true).getSQLString(eSQLDBServerType.SQL_SERVER2012));
             Assert.Equal("(Note IS NOT NULL)", EFSQLExpression.NE("Note", DBNull.Value).getSQLString(eSQLDBServerType.SQL_SERVER2012));
             Assert.Equal("Day = CONVERT(DATETIME,'02/01/2024',103)", EFSQLExpression.EQ("Day", new DateTime(2024, 1, 2)).getSQLString(eSQLDBServerType.SQL_SERVER2012));
@@ -26,9 +27,10 @@ namespace ZALVATIA.Data.Core.Tests
             Assert.Equal("(Name = 'O''Brien')", EPSSQLExpression.EQ("Name", "O'Brien").getSQLString(eDBTipo.SQL_SERVER2012));
             Assert.Equal("(Name LIKE '%ab%')", EPSSQLExpression.LIKE("Name", "ab").getSQLString(eDBTipo.SQL_SERVER2012));
             Assert.Equal("(Qty < 3)", EPSSQLExpression.LT("Qty", 3).getSQLString(eDBTipo.SQL_SERVER2012));
+            Assert.Equal("(Fee BETWEEN 5 AND 10.5)", EPSSQLExpression.BTW("Fee", 5, 10.5m).getSQLString(eDBTipo.SQL_SERVER2012));
             Assert.Equal("(Active = 0)", EPSSQLExpression.EQ("Active", false).getSQLString(eDBTipo.SQL_SERVER2012));
             Assert.Equal("(Note IS NOT NULL)", EPSSQLExpression.NE("Note", DBNull.Value).getSQLString(eDBTipo.SQL_SERVER2012));
-            Assert.Equal("Day = CONVERT(DATETIME,'02/01/2024',103)", EPSSQLExpression.EQ("Day", new DateTime(2024, 1, 2)).getSQLString(eDBTipo.SQL_SERVER));
+            Assert.Equal("Born = CONVERT(DATETIME,'07/03/1990',103)", EPSSQLExpression.EQ("Born", new DateTime(1990, 3, 7)).getSQLString(eDBTipo.SQL_SERVER2012));
             Assert.Equal("Day < #01/02/2024#", EPSSQLExpression.LT("Day", new DateTime(2024, 1, 2)).getSQLString(eDBTipo.MS_ACCESS));
         }
     }

@@ -159,7 +159,7 @@ namespace ZALVATIA.Data.Core.EF.SQL
                 case "Int32":
                 case "Int64":
                 case "Decimal":
-                    strret = string.Format("({0}{1}{2})", this._PropertyName, op, this._PropertyValue1);
+                    strret = string.Format(this._Statement == eSQLStatement.BTW ? "({0}{1}{2} AND {3})" : "({0}{1}{2})", this._PropertyName, op, this._PropertyValue1, this._PropertyValue2);
                     break;
                 case "Boolean":
                     strret = string.Format("({0}{1}{2})", this._PropertyName, op, (bool)this._PropertyValue1 ? 1 : 0);

@@ -238,6 +238,8 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
                             switch (DBTipo)
                             {
                                 case eDBTipo.SQL_SERVER:
+                                case eDBTipo.SQL_SERVER2012:
+                                case eDBTipo.SQL_SERVER2016:
                                     str1 = string.Format("{0}{1}CONVERT(DATETIME,'{2}',103)", this._PropertyName, str2, string.Format("{0:dd/MM/yyyy}", this._PropertyValue1));
                                     break;
                                 case eDBTipo.MS_ACCESS:
@@ -269,8 +271,8 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
                 case "Int16":
                 case "Int32":
                 case "Int64":
-                    object[] objArray2 = new object[] { this._PropertyName, str2, this._PropertyValue1 };
-                    str1 = string.Format("({0}{1}{2})", objArray2);
+                    object[] objArray2 = new object[] { this._PropertyName, str2, this._PropertyValue1, this._PropertyValue2 };
+                    str1 = string.Format(this._Statement == EPSSQLExpression.eSQLStatement.BTW ? "({0}{1}{2} AND {3})" : "({0}{1}{2})", objArray2);
                     break;
                 case "String":
                     switch (this._Statement)
