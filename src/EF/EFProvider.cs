@@ -420,7 +420,7 @@ namespace ZALVATIA.Data.Core.EF
 
             T entityToUpdate = null;
 
-            if (GetKeyValues(entity) != null)
+            if (entity != null && GetKeyValues(entity) != null)
             {
                 entityToUpdate = Load(GetKeyValues(entity));
             }
@@ -449,7 +449,7 @@ namespace ZALVATIA.Data.Core.EF
                 }
             }
 
-            return ret;
+            return ret && entityToUpdate != null;
         }
 
         /// <summary>

@@ -20,34 +20,14 @@ namespace ZALVATIA.Data.Core.Extensions
     /// </summary>
     public static partial class DbSetExtension
     {
-        #region Private Fields...
-        private static DbContext _currentDbContext;
-
-        #endregion
         #region Private Methods...
 
         /// <summary>
-        /// Caches the first DbContext found through the set's service provider and returns it for
-        /// every later set of any entity type.
+        /// The DbContext of the set, found through the set's service provider at each call.
         /// </summary>
         private static DbContext GetDbContext<T>(DbSet<T> set) where T : ZALVATIAEntityBase
         {
-            //se il contenitore è già settato controllo se è disposed facendo un cast a IDisposable,
-            //operazione che non dovrebbe dare errori come il cast a IMetaDataLookup<T>.
-            try
-            {
-                if (_currentDbContext != null)
-                    _ = _currentDbContext.Database as IDisposable;
-            }
-            catch (Exception)
-            {
-                _currentDbContext = null;
-            }
-
-            if (_currentDbContext == null)
-                _currentDbContext = ((IInfrastructure<IServiceProvider>)set).Instance.GetService(typeof(ICurrentDbContext)) is not ICurrentDbContext provider ? null : provider.Context;
-
-            return _currentDbContext;
+            return ((IInfrastructure<IServiceProvider>)set).Instance.GetService(typeof(ICurrentDbContext)) is not ICurrentDbContext provider ? null : provider.Context;
         }
 
         /// <summary>
@@ -273,7 +253,7 @@ namespace ZALVATIA.Data.Core.Extensions
                 if (savechanges)
                     GetDbContext(set).SaveChanges();
             }
-            return result;
+            return result && tmp_objt != null;
         }
         #endregion
     }

@@ -263,10 +263,12 @@ namespace SqlServerStandIn
 
         /// <summary>
         /// Runs the statement on SQLite and answers each result set with COLMETADATA, ROW and DONE,
-        /// and a SQLite error with an ERROR token.
+        /// and a SQLite error with an ERROR token after the result sets before it.
         /// </summary>
         private static byte[] Run(SqliteConnection db, string sql, List<(string Name, object Value)> parameters)
         {
+            MemoryStream results = new MemoryStream();
+            BinaryWriter w = new BinaryWriter(results);
             try
             {
                 using SqliteCommand cmd = db.CreateCommand();
@@ -278,8 +280,6 @@ namespace SqlServerStandIn
                 }
                 cmd.CommandText = Rewrite(sql, names);
                 using SqliteDataReader reader = cmd.ExecuteReader();
-                MemoryStream results = new MemoryStream();
-                BinaryWriter w = new BinaryWriter(results);
                 do
                 {
                     if (reader.FieldCount > 0)
@@ -290,11 +290,10 @@ namespace SqlServerStandIn
             }
             catch (Exception ex)
             {
-                return Write(w =>
-                {
-                    Token(w, 0xAA, b => { b.Write(50000); b.Write((byte)1); b.Write((byte)16); b.Write((ushort)ex.Message.Length); b.Write(Encoding.Unicode.GetBytes(ex.Message)); BVarchar(b, "stand-in"); BVarchar(b, ""); b.Write(1); });
-                    Done(w, 0x02, 0);
-                });
+                // The result sets before the failing statement go first, as SQL Server sends them.
+                Token(w, 0xAA, b => { b.Write(50000); b.Write((byte)1); b.Write((byte)16); b.Write((ushort)ex.Message.Length); b.Write(Encoding.Unicode.GetBytes(ex.Message)); BVarchar(b, "stand-in"); BVarchar(b, ""); b.Write(1); });
+                Done(w, 0x02, 0);
+                return results.ToArray();
             }
         }
 

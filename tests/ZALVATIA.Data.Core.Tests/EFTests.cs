@@ -18,7 +18,7 @@ using ZALVATIA.Data.Shared.EF;
 using ZALVATIA.Data.Shared.Entities;
 using ZALVATIA.Data.Shared.Entities.Interfaces;
 
-// The library keeps static state (the resolver, the middleware's options, DbSetExtension's context).
+// The library keeps static state (the resolver, the middleware's options).
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ZALVATIA.Data.Core.Tests
@@ -185,6 +185,7 @@ namespace ZALVATIA.Data.Core.Tests
         {
             Seed();
             Assert.True(_products.Delete(1));
+            Assert.False(_products.Delete(9));
             _products.Delete(new List<int> { 2 });
             _products.Delete(new List<Product> { _products.LoadSingle(3) });
             Assert.All(_products.Load(), p => Assert.True(p.DBDEL && p.DBUSERDEL == "mario" && p.DBDATEDEL != null));
@@ -231,6 +232,14 @@ namespace ZALVATIA.Data.Core.Tests
             Assert.Equal(inserted.DBDATEINS, stored.DBDATEINS);
             Assert.Equal(2, _ctx.Customers.Count());
             Assert.Equal("x", (await _ctx.Notes.FindAsync("N1")).Text);
+
+            // A second context, while the first lives, commits its own set.
+            using SqliteConnection connection = new SqliteConnection("Data Source=:memory:");
+            connection.Open();
+            using ShopContext second = new ShopContext(connection);
+            second.Database.EnsureCreated();
+            await second.Notes.Save(new Note { Code = "N2" });
+            Assert.Equal(1, second.Notes.Count());
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.IO;
 using System.Linq;
 using Microsoft.Data.Sqlite;
@@ -18,13 +19,14 @@ namespace ZALVATIA.Data.Core.Tests
             new EPSSQLMapperField("ART_NOME", "Nome", typeof(string)),
             new EPSSQLMapperField("ART_PREZZO", "Prezzo", typeof(decimal)),
             new EPSSQLMapperField("ART_DEL", "DBDEL", typeof(bool)),
-            new EPSSQLMapperField("ART_DATA", "Data", typeof(DateTime)));
+            new EPSSQLMapperField("ART_DATA", "Data", typeof(DateTime)),
+            new EPSSQLMapperField("ART_LIVELLO", "Livello", typeof(byte)));
 
         public Articolo() : base(ArticoloMapper)
         {
         }
 
-        public static Articolo New(string nome, decimal prezzo) => new Articolo { ["Nome"] = nome, ["Prezzo"] = prezzo, ["DBDEL"] = false };
+        public static Articolo New(string nome, decimal prezzo) => new Articolo { ["Nome"] = nome, ["Prezzo"] = prezzo, ["DBDEL"] = false, ["Livello"] = (byte)prezzo };
     }
 
     public class ArticoloBO : EPSSQLBO
@@ -48,7 +50,7 @@ namespace ZALVATIA.Data.Core.Tests
             {
                 db.Open();
                 SqliteCommand cmd = db.CreateCommand();
-                cmd.CommandText = "CREATE TABLE ARTICOLI (ART_ID INTEGER PRIMARY KEY AUTOINCREMENT, ART_NOME NVARCHAR(50) NOT NULL, ART_PREZZO DECIMAL(10,2), ART_DEL BIT, ART_DATA DATETIME);"
+                cmd.CommandText = "CREATE TABLE ARTICOLI (ART_ID INTEGER PRIMARY KEY AUTOINCREMENT, ART_NOME NVARCHAR(50) NOT NULL, ART_PREZZO DECIMAL(10,2), ART_DEL BIT, ART_DATA DATETIME, ART_LIVELLO INT);"
                     + "CREATE VIEW vArticoli AS SELECT ART_ID AS ID, ART_NOME AS Nome, ART_PREZZO AS Prezzo, ART_DATA AS Data FROM ARTICOLI";
                 cmd.ExecuteNonQuery();
             }
@@ -92,6 +94,7 @@ namespace ZALVATIA.Data.Core.Tests
             Assert.Equal(new[] { "d", "b" }, Names(_bo.carica(where, orders, true)));
             Assert.Equal(new[] { "b" }, Names(_bo.carica(where, orders, true, 2, 1)));
             Assert.Equal(new[] { "e" }, Names(_bo.carica(new List<EPSSQLExpression> { EPSSQLExpression.LIKE("Nome", "e") }, null, false)));
+            Assert.Equal(new[] { "c" }, Names(_bo.carica(new List<EPSSQLExpression> { EPSSQLExpression.GT("Nome", "a"), EPSSQLExpression.BTW("Nome", "b", "d"), EPSSQLExpression.EQ("Livello", (byte)3) }, null, false)));
         }
 
         [Fact]
@@ -160,6 +163,9 @@ namespace ZALVATIA.Data.Core.Tests
 
             rows = _bo.LoadFromAS("vArticoli", new List<EPSSQLExpression> { EPSSQLExpression.EQ("Missing", 1) }, null);
             Assert.Contains("no such column: Missing", (string)Assert.Single(rows)["RESULT"]);
+            // A later result set that fails leaves the error alone in the first table.
+            DataTable failed = Dao(eDBTipo.SQL_SERVER2012).getQuery().executeSQL("SELECT ART_NOME FROM ARTICOLI; SELECT * FROM Missing", CommandType.Text, eDBTipoRisultato.DATASET).Tables[0];
+            Assert.Contains("no such table: Missing", (string)failed.Rows.Cast<DataRow>().Single()["RESULT"]);
         }
     }
 }

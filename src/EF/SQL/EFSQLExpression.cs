@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 
 namespace ZALVATIA.Data.Core.EF.SQL
 {
@@ -159,7 +160,7 @@ namespace ZALVATIA.Data.Core.EF.SQL
                 case "Int32":
                 case "Int64":
                 case "Decimal":
-                    strret = string.Format(this._Statement == eSQLStatement.BTW ? "({0}{1}{2} AND {3})" : "({0}{1}{2})", this._PropertyName, op, this._PropertyValue1, this._PropertyValue2);
+                    strret = string.Format(CultureInfo.InvariantCulture, this._Statement == eSQLStatement.BTW ? "({0}{1}{2} AND {3})" : "({0}{1}{2})", this._PropertyName, op, this._PropertyValue1, this._PropertyValue2);
                     break;
                 case "Boolean":
                     strret = string.Format("({0}{1}{2})", this._PropertyName, op, (bool)this._PropertyValue1 ? 1 : 0);
@@ -171,6 +172,7 @@ namespace ZALVATIA.Data.Core.EF.SQL
                             strret = string.Format("({0}{1}'%{2}%')", this._PropertyName, op, this._PropertyValue1.ToString().Replace("'", "''"));
                             break;
                         case eSQLStatement.BTW:
+                            strret = string.Format("({0}{1}'{2}' AND '{3}')", this._PropertyName, op, this._PropertyValue1.ToString().Replace("'", "''"), this._PropertyValue2.ToString().Replace("'", "''"));
                             break;
                         default:
                             strret = string.Format("({0}{1}'{2}')", this._PropertyName, op, this._PropertyValue1.ToString().Replace("'", "''"));
@@ -181,14 +183,18 @@ namespace ZALVATIA.Data.Core.EF.SQL
                     switch (this._Statement)
                     {
                         case eSQLStatement.EQ:
+                        case eSQLStatement.NE:
+                        case eSQLStatement.LE:
+                        case eSQLStatement.GE:
+                        case eSQLStatement.GT:
                             switch (dbservertype)
                             {
                                 case eSQLDBServerType.MS_ACCESS:
-                                    strret = string.Format("{0}{1}#{2}#", this._PropertyName, op, string.Format("{0:MM/dd/yyyy}", this._PropertyValue1));
+                                    strret = string.Format("{0}{1}#{2}#", this._PropertyName, op, string.Format(CultureInfo.InvariantCulture, "{0:MM/dd/yyyy}", this._PropertyValue1));
                                     break;
                                 case eSQLDBServerType.SQL_SERVER:
                                 case eSQLDBServerType.SQL_SERVER2012:
-                                    strret = string.Format("{0}{1}CONVERT(DATETIME,'{2}',103)", this._PropertyName, op, string.Format("{0:dd/MM/yyyy}", this._PropertyValue1));
+                                    strret = string.Format("{0}{1}CONVERT(DATETIME,'{2}',103)", this._PropertyName, op, string.Format(CultureInfo.InvariantCulture, "{0:dd/MM/yyyy}", this._PropertyValue1));
                                     break;
                             }
                             break;
@@ -196,7 +202,11 @@ namespace ZALVATIA.Data.Core.EF.SQL
                             switch (dbservertype)
                             {
                                 case eSQLDBServerType.MS_ACCESS:
-                                    strret = string.Format("{0}{1}#{2}#", this._PropertyName, op, string.Format("{0:MM/dd/yyyy}", this._PropertyValue1));
+                                    strret = string.Format("{0}{1}#{2}#", this._PropertyName, op, string.Format(CultureInfo.InvariantCulture, "{0:MM/dd/yyyy}", this._PropertyValue1));
+                                    break;
+                                case eSQLDBServerType.SQL_SERVER:
+                                case eSQLDBServerType.SQL_SERVER2012:
+                                    strret = string.Format("{0}{1}CONVERT(DATETIME,'{2}',103)", this._PropertyName, op, string.Format(CultureInfo.InvariantCulture, "{0:dd/MM/yyyy}", this._PropertyValue1));
                                     break;
                             }
                             break;
@@ -204,7 +214,11 @@ namespace ZALVATIA.Data.Core.EF.SQL
                             switch (dbservertype)
                             {
                                 case eSQLDBServerType.MS_ACCESS:
-                                    strret = string.Format("{0}{1}#{2}# AND #{3}#", this._PropertyName, op, string.Format("{0:MM/dd/yyyy}", this._PropertyValue1), string.Format("{0:MM/dd/yyyy}", this._PropertyValue2));
+                                    strret = string.Format("{0}{1}#{2}# AND #{3}#", this._PropertyName, op, string.Format(CultureInfo.InvariantCulture, "{0:MM/dd/yyyy}", this._PropertyValue1), string.Format(CultureInfo.InvariantCulture, "{0:MM/dd/yyyy}", this._PropertyValue2));
+                                    break;
+                                case eSQLDBServerType.SQL_SERVER:
+                                case eSQLDBServerType.SQL_SERVER2012:
+                                    strret = string.Format("{0}{1}CONVERT(DATETIME,'{2}',103) AND CONVERT(DATETIME,'{3}',103)", this._PropertyName, op, string.Format(CultureInfo.InvariantCulture, "{0:dd/MM/yyyy}", this._PropertyValue1), string.Format(CultureInfo.InvariantCulture, "{0:dd/MM/yyyy}", this._PropertyValue2));
                                     break;
                             }
                             break;

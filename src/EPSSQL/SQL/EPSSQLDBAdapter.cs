@@ -168,8 +168,9 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
                     }
                     catch (Exception ex)
                     {
-                        // A table added before the error stays at index zero, so the message row
-                        // goes into that table rather than the new one.
+                        // Tables loaded before the error are dropped, so the message row is the
+                        // only result, at index zero.
+                        result.Tables.Clear();
                         result.Tables.Add().Columns.Add("RESULT");
                         r = result.Tables[0].NewRow();
                         r["RESULT"] = ex.Message;

@@ -3,6 +3,7 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
     using ZALVATIA.Data.Core.EPSSQL.DBObjects;
     using System;
     using System.Data;
+    using System.Globalization;
 
     public class EPSSQLExpression
     {
@@ -126,7 +127,7 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
                     break;
             }
             string str3 = Mapper == null ? this._PropertyName : Mapper.nameAsSQLColumn(this._PropertyName);
-            switch ((Mapper == null ? this._PropertyValue1.GetType() : Mapper.Fields.Find(new Predicate<EPSSQLMapperField>(this.predicateMapperField)).Type).Name)
+            switch ((Mapper == null || this._PropertyValue1 == DBNull.Value ? this._PropertyValue1.GetType() : Mapper.Fields.Find(new Predicate<EPSSQLMapperField>(this.predicateMapperField)).Type).Name)
             {
                 case "Boolean":
                     object[] objArray1 = new object[] { str3, str2, (bool)this._PropertyValue1 ? 1 : 0 };
@@ -136,14 +137,20 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
                     switch (this._Statement)
                     {
                         case EPSSQLExpression.eSQLStatement.EQ:
+                        case EPSSQLExpression.eSQLStatement.NE:
+                        case EPSSQLExpression.eSQLStatement.LE:
+                        case EPSSQLExpression.eSQLStatement.GE:
+                        case EPSSQLExpression.eSQLStatement.GT:
                             switch (DBTipo)
                             {
                                 case eDBTipo.SQL_SERVER:
-                                    object[] objArray2 = new object[] { str3, str2, string.Format("{0:dd/MM/yyyy}", this._PropertyValue1) };
+                                case eDBTipo.SQL_SERVER2012:
+                                case eDBTipo.SQL_SERVER2016:
+                                    object[] objArray2 = new object[] { str3, str2, string.Format(CultureInfo.InvariantCulture, "{0:dd/MM/yyyy}", this._PropertyValue1) };
                                     str1 = string.Format("{0}{1}CONVERT(DATETIME,'{2}',103)", objArray2);
                                     break;
                                 case eDBTipo.MS_ACCESS:
-                                    object[] objArray3 = new object[] { str3, str2, string.Format("{0:MM/dd/yyyy}", this._PropertyValue1) };
+                                    object[] objArray3 = new object[] { str3, str2, string.Format(CultureInfo.InvariantCulture, "{0:MM/dd/yyyy}", this._PropertyValue1) };
                                     str1 = string.Format("{0}{1}#{2}#", objArray3);
                                     break;
                             }
@@ -151,15 +158,19 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
                         case EPSSQLExpression.eSQLStatement.LT:
                             if (DBTipo == eDBTipo.MS_ACCESS)
                             {
-                                object[] objArray4 = new object[] { str3, str2, string.Format("{0:MM/dd/yyyy}", this._PropertyValue1) };
+                                object[] objArray4 = new object[] { str3, str2, string.Format(CultureInfo.InvariantCulture, "{0:MM/dd/yyyy}", this._PropertyValue1) };
                                 str1 = string.Format("{0}{1}#{2}#", objArray4);
                             }
+                            else if (DBTipo == eDBTipo.SQL_SERVER || DBTipo == eDBTipo.SQL_SERVER2012 || DBTipo == eDBTipo.SQL_SERVER2016)
+                                str1 = string.Format("{0}{1}CONVERT(DATETIME,'{2}',103)", new object[] { str3, str2, string.Format(CultureInfo.InvariantCulture, "{0:dd/MM/yyyy}", this._PropertyValue1) });
                             break;
                         case EPSSQLExpression.eSQLStatement.BTW:
                             if (DBTipo == eDBTipo.MS_ACCESS)
                             {
-                                str1 = string.Format("{0}{1}#{2}# AND #{3}#", new object[] { str3, str2, string.Format("{0:MM/dd/yyyy}", this._PropertyValue1), string.Format("{0:MM/dd/yyyy}", this._PropertyValue2) });
+                                str1 = string.Format("{0}{1}#{2}# AND #{3}#", new object[] { str3, str2, string.Format(CultureInfo.InvariantCulture, "{0:MM/dd/yyyy}", this._PropertyValue1), string.Format(CultureInfo.InvariantCulture, "{0:MM/dd/yyyy}", this._PropertyValue2) });
                             }
+                            else if (DBTipo == eDBTipo.SQL_SERVER || DBTipo == eDBTipo.SQL_SERVER2012 || DBTipo == eDBTipo.SQL_SERVER2016)
+                                str1 = string.Format("{0}{1}CONVERT(DATETIME,'{2}',103) AND CONVERT(DATETIME,'{3}',103)", new object[] { str3, str2, string.Format(CultureInfo.InvariantCulture, "{0:dd/MM/yyyy}", this._PropertyValue1), string.Format(CultureInfo.InvariantCulture, "{0:dd/MM/yyyy}", this._PropertyValue2) });
 
                             break;
                     }
@@ -172,14 +183,18 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
                 case "Int16":
                 case "Int32":
                 case "Int64":
-                    object[] objArray5 = new object[] { str3, str2, this._PropertyValue1 };
-                    str1 = string.Format("({0}{1}{2})", objArray5);
+                    object[] objArray5 = new object[] { str3, str2, this._PropertyValue1, this._PropertyValue2 };
+                    str1 = string.Format(CultureInfo.InvariantCulture, this._Statement == EPSSQLExpression.eSQLStatement.BTW ? "({0}{1}{2} AND {3})" : "({0}{1}{2})", objArray5);
                     break;
                 case "String":
                     switch (this._Statement)
                     {
                         case EPSSQLExpression.eSQLStatement.EQ:
                         case EPSSQLExpression.eSQLStatement.NE:
+                        case EPSSQLExpression.eSQLStatement.LE:
+                        case EPSSQLExpression.eSQLStatement.LT:
+                        case EPSSQLExpression.eSQLStatement.GE:
+                        case EPSSQLExpression.eSQLStatement.GT:
                             object[] objArray6 = new object[] { str3, str2, Convert.ToString(this._PropertyValue1).Replace("'", "''") };
                             str1 = string.Format("({0}{1}'{2}')", objArray6);
                             break;
@@ -187,6 +202,10 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
                         case EPSSQLExpression.eSQLStatement.LIKE:
                             object[] objArray7 = new object[] { str3, str2, Convert.ToString(this._PropertyValue1).Replace("'", "''") };
                             str1 = string.Format("({0}{1}'%{2}%')", objArray7);
+                            break;
+
+                        case EPSSQLExpression.eSQLStatement.BTW:
+                            str1 = string.Format("({0}{1}'{2}' AND '{3}')", new object[] { str3, str2, Convert.ToString(this._PropertyValue1).Replace("'", "''"), Convert.ToString(this._PropertyValue2).Replace("'", "''") });
                             break;
                     }
                     break;
@@ -235,30 +254,38 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
                     switch (this._Statement)
                     {
                         case EPSSQLExpression.eSQLStatement.EQ:
+                        case EPSSQLExpression.eSQLStatement.NE:
+                        case EPSSQLExpression.eSQLStatement.LE:
+                        case EPSSQLExpression.eSQLStatement.GE:
+                        case EPSSQLExpression.eSQLStatement.GT:
                             switch (DBTipo)
                             {
                                 case eDBTipo.SQL_SERVER:
                                 case eDBTipo.SQL_SERVER2012:
                                 case eDBTipo.SQL_SERVER2016:
-                                    str1 = string.Format("{0}{1}CONVERT(DATETIME,'{2}',103)", this._PropertyName, str2, string.Format("{0:dd/MM/yyyy}", this._PropertyValue1));
+                                    str1 = string.Format("{0}{1}CONVERT(DATETIME,'{2}',103)", this._PropertyName, str2, string.Format(CultureInfo.InvariantCulture, "{0:dd/MM/yyyy}", this._PropertyValue1));
                                     break;
                                 case eDBTipo.MS_ACCESS:
-                                    str1 = string.Format("{0}{1}#{2}#", this._PropertyName, str2, string.Format("{0:MM/dd/yyyy}", this._PropertyValue1));
+                                    str1 = string.Format("{0}{1}#{2}#", this._PropertyName, str2, string.Format(CultureInfo.InvariantCulture, "{0:MM/dd/yyyy}", this._PropertyValue1));
                                     break;
                             }
                             break;
                         case EPSSQLExpression.eSQLStatement.LT:
                             if (DBTipo == eDBTipo.MS_ACCESS)
                             {
-                                str1 = string.Format("{0}{1}#{2}#", this._PropertyName, str2, string.Format("{0:MM/dd/yyyy}", this._PropertyValue1));
+                                str1 = string.Format("{0}{1}#{2}#", this._PropertyName, str2, string.Format(CultureInfo.InvariantCulture, "{0:MM/dd/yyyy}", this._PropertyValue1));
                             }
+                            else if (DBTipo == eDBTipo.SQL_SERVER || DBTipo == eDBTipo.SQL_SERVER2012 || DBTipo == eDBTipo.SQL_SERVER2016)
+                                str1 = string.Format("{0}{1}CONVERT(DATETIME,'{2}',103)", this._PropertyName, str2, string.Format(CultureInfo.InvariantCulture, "{0:dd/MM/yyyy}", this._PropertyValue1));
 
                             break;
                         case EPSSQLExpression.eSQLStatement.BTW:
                             if (DBTipo == eDBTipo.MS_ACCESS)
                             {
-                                str1 = string.Format("{0}{1}#{2}# AND #{3}#", new object[] { this._PropertyName, str2, string.Format("{0:MM/dd/yyyy}", this._PropertyValue1), string.Format("{0:MM/dd/yyyy}", this._PropertyValue2) });
+                                str1 = string.Format("{0}{1}#{2}# AND #{3}#", new object[] { this._PropertyName, str2, string.Format(CultureInfo.InvariantCulture, "{0:MM/dd/yyyy}", this._PropertyValue1), string.Format(CultureInfo.InvariantCulture, "{0:MM/dd/yyyy}", this._PropertyValue2) });
                             }
+                            else if (DBTipo == eDBTipo.SQL_SERVER || DBTipo == eDBTipo.SQL_SERVER2012 || DBTipo == eDBTipo.SQL_SERVER2016)
+                                str1 = string.Format("{0}{1}CONVERT(DATETIME,'{2}',103) AND CONVERT(DATETIME,'{3}',103)", this._PropertyName, str2, string.Format(CultureInfo.InvariantCulture, "{0:dd/MM/yyyy}", this._PropertyValue1), string.Format(CultureInfo.InvariantCulture, "{0:dd/MM/yyyy}", this._PropertyValue2));
 
                             break;
                     }
@@ -272,13 +299,17 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
                 case "Int32":
                 case "Int64":
                     object[] objArray2 = new object[] { this._PropertyName, str2, this._PropertyValue1, this._PropertyValue2 };
-                    str1 = string.Format(this._Statement == EPSSQLExpression.eSQLStatement.BTW ? "({0}{1}{2} AND {3})" : "({0}{1}{2})", objArray2);
+                    str1 = string.Format(CultureInfo.InvariantCulture, this._Statement == EPSSQLExpression.eSQLStatement.BTW ? "({0}{1}{2} AND {3})" : "({0}{1}{2})", objArray2);
                     break;
                 case "String":
                     switch (this._Statement)
                     {
                         case EPSSQLExpression.eSQLStatement.EQ:
                         case EPSSQLExpression.eSQLStatement.NE:
+                        case EPSSQLExpression.eSQLStatement.LE:
+                        case EPSSQLExpression.eSQLStatement.LT:
+                        case EPSSQLExpression.eSQLStatement.GE:
+                        case EPSSQLExpression.eSQLStatement.GT:
                             object[] objArray3 = new object[] { this._PropertyName, str2, Convert.ToString(this._PropertyValue1).Replace("'", "''") };
                             str1 = string.Format("({0}{1}'{2}')", objArray3);
                             break;
@@ -286,6 +317,10 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
                         case EPSSQLExpression.eSQLStatement.LIKE:
                             object[] objArray4 = new object[] { this._PropertyName, str2, Convert.ToString(this._PropertyValue1).Replace("'", "''") };
                             str1 = string.Format("({0}{1}'%{2}%')", objArray4);
+                            break;
+
+                        case EPSSQLExpression.eSQLStatement.BTW:
+                            str1 = string.Format("({0}{1}'{2}' AND '{3}')", new object[] { this._PropertyName, str2, Convert.ToString(this._PropertyValue1).Replace("'", "''"), Convert.ToString(this._PropertyValue2).Replace("'", "''") });
                             break;
                     }
                     break;
@@ -303,7 +338,7 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
                 this._p2 = (IDbDataParameter)null;
                 for (int index = 1; index <= 5; ++index)
                 {
-                    if (!cmd.Parameters.Contains(string.Format("@{0}_{1}", (object)str, (object)index)))
+                    if (!cmd.Parameters.Contains(string.Format("@{0}_{1}", (object)str, (object)index)) && !cmd.Parameters.Contains(string.Format("@@{0}_{1}_FROM", (object)str, (object)index)))
                     {
                         str = string.Format("@{0}_{1}", (object)str, (object)index);
                         break;
@@ -398,6 +433,7 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
                         object[] objArray1 = new object[] { str3, str2, this._p1.ParameterName };
                         str1 = string.Format("({0}{1}{2})", objArray1);
                         break;
+                    case "Byte":
                     case "DateTime":
                     case "Decimal":
                     case "Int16":
@@ -426,6 +462,10 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
                         {
                             case EPSSQLExpression.eSQLStatement.EQ:
                             case EPSSQLExpression.eSQLStatement.NE:
+                            case EPSSQLExpression.eSQLStatement.LE:
+                            case EPSSQLExpression.eSQLStatement.LT:
+                            case EPSSQLExpression.eSQLStatement.GE:
+                            case EPSSQLExpression.eSQLStatement.GT:
                                 object[] objArray4 = new object[] { str3, str2, this._p1.ParameterName };
                                 str1 = string.Format("({0}{1}{2})", objArray4);
                                 break;
@@ -433,6 +473,10 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
                             case EPSSQLExpression.eSQLStatement.LIKE:
                                 object[] objArray5 = new object[] { str3, str2, this._p1.ParameterName };
                                 str1 = string.Format("({0}{1}'%'+{2}+'%')", objArray5);
+                                break;
+
+                            case EPSSQLExpression.eSQLStatement.BTW:
+                                str1 = string.Format("({0}{1}{2} AND {3})", new object[] { str3, str2, this._p1.ParameterName, this._p2.ParameterName });
                                 break;
                         }
 
