@@ -127,11 +127,10 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
                     break;
             }
             string str3 = Mapper == null ? this._PropertyName : Mapper.nameAsSQLColumn(this._PropertyName);
-            switch ((Mapper == null || this._PropertyValue1 == DBNull.Value ? this._PropertyValue1.GetType() : Mapper.Fields.Find(new Predicate<EPSSQLMapperField>(this.predicateMapperField)).Type).Name)
+            switch ((Mapper == null || this._PropertyValue1 == DBNull.Value ? this._PropertyValue1.GetType() : Mapper.Fields.Find(this.predicateMapperField).Type).Name)
             {
                 case "Boolean":
-                    object[] objArray1 = new object[] { str3, str2, (bool)this._PropertyValue1 ? 1 : 0 };
-                    str1 = string.Format("({0}{1}{2})", objArray1);
+                    str1 = string.Format("({0}{1}{2})", str3, str2, (bool)this._PropertyValue1 ? 1 : 0);
                     break;
                 case "DateTime":
                     switch (this._Statement)
@@ -146,45 +145,41 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
                                 case eDBTipo.SQL_SERVER:
                                 case eDBTipo.SQL_SERVER2012:
                                 case eDBTipo.SQL_SERVER2016:
-                                    object[] objArray2 = new object[] { str3, str2, string.Format(CultureInfo.InvariantCulture, "{0:dd/MM/yyyy}", this._PropertyValue1) };
-                                    str1 = string.Format("{0}{1}CONVERT(DATETIME,'{2}',103)", objArray2);
+                                    str1 = string.Format("{0}{1}CONVERT(DATETIME,'{2}',103)", str3, str2, string.Format(CultureInfo.InvariantCulture, "{0:dd/MM/yyyy}", this._PropertyValue1));
                                     break;
                                 case eDBTipo.MS_ACCESS:
-                                    object[] objArray3 = new object[] { str3, str2, string.Format(CultureInfo.InvariantCulture, "{0:MM/dd/yyyy}", this._PropertyValue1) };
-                                    str1 = string.Format("{0}{1}#{2}#", objArray3);
+                                    str1 = string.Format("{0}{1}#{2}#", str3, str2, string.Format(CultureInfo.InvariantCulture, "{0:MM/dd/yyyy}", this._PropertyValue1));
                                     break;
                             }
                             break;
                         case EPSSQLExpression.eSQLStatement.LT:
                             if (DBTipo == eDBTipo.MS_ACCESS)
                             {
-                                object[] objArray4 = new object[] { str3, str2, string.Format(CultureInfo.InvariantCulture, "{0:MM/dd/yyyy}", this._PropertyValue1) };
-                                str1 = string.Format("{0}{1}#{2}#", objArray4);
+                                str1 = string.Format("{0}{1}#{2}#", str3, str2, string.Format(CultureInfo.InvariantCulture, "{0:MM/dd/yyyy}", this._PropertyValue1));
                             }
                             else if (DBTipo == eDBTipo.SQL_SERVER || DBTipo == eDBTipo.SQL_SERVER2012 || DBTipo == eDBTipo.SQL_SERVER2016)
-                                str1 = string.Format("{0}{1}CONVERT(DATETIME,'{2}',103)", new object[] { str3, str2, string.Format(CultureInfo.InvariantCulture, "{0:dd/MM/yyyy}", this._PropertyValue1) });
+                                str1 = string.Format("{0}{1}CONVERT(DATETIME,'{2}',103)", str3, str2, string.Format(CultureInfo.InvariantCulture, "{0:dd/MM/yyyy}", this._PropertyValue1));
                             break;
                         case EPSSQLExpression.eSQLStatement.BTW:
                             if (DBTipo == eDBTipo.MS_ACCESS)
                             {
-                                str1 = string.Format("{0}{1}#{2}# AND #{3}#", new object[] { str3, str2, string.Format(CultureInfo.InvariantCulture, "{0:MM/dd/yyyy}", this._PropertyValue1), string.Format(CultureInfo.InvariantCulture, "{0:MM/dd/yyyy}", this._PropertyValue2) });
+                                str1 = string.Format("{0}{1}#{2}# AND #{3}#", str3, str2, string.Format(CultureInfo.InvariantCulture, "{0:MM/dd/yyyy}", this._PropertyValue1), string.Format(CultureInfo.InvariantCulture, "{0:MM/dd/yyyy}", this._PropertyValue2));
                             }
                             else if (DBTipo == eDBTipo.SQL_SERVER || DBTipo == eDBTipo.SQL_SERVER2012 || DBTipo == eDBTipo.SQL_SERVER2016)
-                                str1 = string.Format("{0}{1}CONVERT(DATETIME,'{2}',103) AND CONVERT(DATETIME,'{3}',103)", new object[] { str3, str2, string.Format(CultureInfo.InvariantCulture, "{0:dd/MM/yyyy}", this._PropertyValue1), string.Format(CultureInfo.InvariantCulture, "{0:dd/MM/yyyy}", this._PropertyValue2) });
+                                str1 = string.Format("{0}{1}CONVERT(DATETIME,'{2}',103) AND CONVERT(DATETIME,'{3}',103)", str3, str2, string.Format(CultureInfo.InvariantCulture, "{0:dd/MM/yyyy}", this._PropertyValue1), string.Format(CultureInfo.InvariantCulture, "{0:dd/MM/yyyy}", this._PropertyValue2));
 
                             break;
                     }
                     break;
                 case "DBNull":
-                    str1 = string.Format("({0} IS {1} NULL)", (object)str3, this._Statement.Equals((object)EPSSQLExpression.eSQLStatement.EQ) ? (object)"" : (object)"NOT");
+                    str1 = string.Format("({0} IS {1} NULL)", str3, this._Statement.Equals(EPSSQLExpression.eSQLStatement.EQ) ? "" : "NOT");
                     break;
                 case "Byte":
                 case "Decimal":
                 case "Int16":
                 case "Int32":
                 case "Int64":
-                    object[] objArray5 = new object[] { str3, str2, this._PropertyValue1, this._PropertyValue2 };
-                    str1 = string.Format(CultureInfo.InvariantCulture, this._Statement == EPSSQLExpression.eSQLStatement.BTW ? "({0}{1}{2} AND {3})" : "({0}{1}{2})", objArray5);
+                    str1 = string.Format(CultureInfo.InvariantCulture, this._Statement == EPSSQLExpression.eSQLStatement.BTW ? "({0}{1}{2} AND {3})" : "({0}{1}{2})", str3, str2, this._PropertyValue1, this._PropertyValue2);
                     break;
                 case "String":
                     switch (this._Statement)
@@ -195,17 +190,15 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
                         case EPSSQLExpression.eSQLStatement.LT:
                         case EPSSQLExpression.eSQLStatement.GE:
                         case EPSSQLExpression.eSQLStatement.GT:
-                            object[] objArray6 = new object[] { str3, str2, Convert.ToString(this._PropertyValue1).Replace("'", "''") };
-                            str1 = string.Format("({0}{1}'{2}')", objArray6);
+                            str1 = string.Format("({0}{1}'{2}')", str3, str2, Convert.ToString(this._PropertyValue1).Replace("'", "''"));
                             break;
 
                         case EPSSQLExpression.eSQLStatement.LIKE:
-                            object[] objArray7 = new object[] { str3, str2, Convert.ToString(this._PropertyValue1).Replace("'", "''") };
-                            str1 = string.Format("({0}{1}'%{2}%')", objArray7);
+                            str1 = string.Format("({0}{1}'%{2}%')", str3, str2, Convert.ToString(this._PropertyValue1).Replace("'", "''"));
                             break;
 
                         case EPSSQLExpression.eSQLStatement.BTW:
-                            str1 = string.Format("({0}{1}'{2}' AND '{3}')", new object[] { str3, str2, Convert.ToString(this._PropertyValue1).Replace("'", "''"), Convert.ToString(this._PropertyValue2).Replace("'", "''") });
+                            str1 = string.Format("({0}{1}'{2}' AND '{3}')", str3, str2, Convert.ToString(this._PropertyValue1).Replace("'", "''"), Convert.ToString(this._PropertyValue2).Replace("'", "''"));
                             break;
                     }
                     break;
@@ -247,8 +240,7 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
             switch (this._PropertyValue1.GetType().Name)
             {
                 case "Boolean":
-                    object[] objArray1 = new object[] { this._PropertyName, str2, (bool)this._PropertyValue1 ? 1 : 0 };
-                    str1 = string.Format("({0}{1}{2})", objArray1);
+                    str1 = string.Format("({0}{1}{2})", this._PropertyName, str2, (bool)this._PropertyValue1 ? 1 : 0);
                     break;
                 case "DateTime":
                     switch (this._Statement)
@@ -282,7 +274,7 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
                         case EPSSQLExpression.eSQLStatement.BTW:
                             if (DBTipo == eDBTipo.MS_ACCESS)
                             {
-                                str1 = string.Format("{0}{1}#{2}# AND #{3}#", new object[] { this._PropertyName, str2, string.Format(CultureInfo.InvariantCulture, "{0:MM/dd/yyyy}", this._PropertyValue1), string.Format(CultureInfo.InvariantCulture, "{0:MM/dd/yyyy}", this._PropertyValue2) });
+                                str1 = string.Format("{0}{1}#{2}# AND #{3}#", this._PropertyName, str2, string.Format(CultureInfo.InvariantCulture, "{0:MM/dd/yyyy}", this._PropertyValue1), string.Format(CultureInfo.InvariantCulture, "{0:MM/dd/yyyy}", this._PropertyValue2));
                             }
                             else if (DBTipo == eDBTipo.SQL_SERVER || DBTipo == eDBTipo.SQL_SERVER2012 || DBTipo == eDBTipo.SQL_SERVER2016)
                                 str1 = string.Format("{0}{1}CONVERT(DATETIME,'{2}',103) AND CONVERT(DATETIME,'{3}',103)", this._PropertyName, str2, string.Format(CultureInfo.InvariantCulture, "{0:dd/MM/yyyy}", this._PropertyValue1), string.Format(CultureInfo.InvariantCulture, "{0:dd/MM/yyyy}", this._PropertyValue2));
@@ -291,15 +283,14 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
                     }
                     break;
                 case "DBNull":
-                    str1 = string.Format("({0} IS {1} NULL)", (object)this._PropertyName, this._Statement.Equals((object)EPSSQLExpression.eSQLStatement.EQ) ? (object)"" : (object)"NOT");
+                    str1 = string.Format("({0} IS {1} NULL)", this._PropertyName, this._Statement.Equals(EPSSQLExpression.eSQLStatement.EQ) ? "" : "NOT");
                     break;
                 case "Byte":
                 case "Decimal":
                 case "Int16":
                 case "Int32":
                 case "Int64":
-                    object[] objArray2 = new object[] { this._PropertyName, str2, this._PropertyValue1, this._PropertyValue2 };
-                    str1 = string.Format(CultureInfo.InvariantCulture, this._Statement == EPSSQLExpression.eSQLStatement.BTW ? "({0}{1}{2} AND {3})" : "({0}{1}{2})", objArray2);
+                    str1 = string.Format(CultureInfo.InvariantCulture, this._Statement == EPSSQLExpression.eSQLStatement.BTW ? "({0}{1}{2} AND {3})" : "({0}{1}{2})", this._PropertyName, str2, this._PropertyValue1, this._PropertyValue2);
                     break;
                 case "String":
                     switch (this._Statement)
@@ -310,17 +301,15 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
                         case EPSSQLExpression.eSQLStatement.LT:
                         case EPSSQLExpression.eSQLStatement.GE:
                         case EPSSQLExpression.eSQLStatement.GT:
-                            object[] objArray3 = new object[] { this._PropertyName, str2, Convert.ToString(this._PropertyValue1).Replace("'", "''") };
-                            str1 = string.Format("({0}{1}'{2}')", objArray3);
+                            str1 = string.Format("({0}{1}'{2}')", this._PropertyName, str2, Convert.ToString(this._PropertyValue1).Replace("'", "''"));
                             break;
 
                         case EPSSQLExpression.eSQLStatement.LIKE:
-                            object[] objArray4 = new object[] { this._PropertyName, str2, Convert.ToString(this._PropertyValue1).Replace("'", "''") };
-                            str1 = string.Format("({0}{1}'%{2}%')", objArray4);
+                            str1 = string.Format("({0}{1}'%{2}%')", this._PropertyName, str2, Convert.ToString(this._PropertyValue1).Replace("'", "''"));
                             break;
 
                         case EPSSQLExpression.eSQLStatement.BTW:
-                            str1 = string.Format("({0}{1}'{2}' AND '{3}')", new object[] { this._PropertyName, str2, Convert.ToString(this._PropertyValue1).Replace("'", "''"), Convert.ToString(this._PropertyValue2).Replace("'", "''") });
+                            str1 = string.Format("({0}{1}'{2}' AND '{3}')", this._PropertyName, str2, Convert.ToString(this._PropertyValue1).Replace("'", "''"), Convert.ToString(this._PropertyValue2).Replace("'", "''"));
                             break;
                     }
                     break;
@@ -333,21 +322,21 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
             if (this._PropertyValue1 != DBNull.Value)
             {
                 string str = Mapper == null ? this._PropertyName : Mapper.nameAsSQLColumnAlias(this._PropertyName);
-                Type type = Mapper == null ? this._PropertyValue1.GetType() : Mapper.Fields.Find(new Predicate<EPSSQLMapperField>(this.predicateMapperField)).Type;
+                Type type = Mapper == null ? this._PropertyValue1.GetType() : Mapper.Fields.Find(this.predicateMapperField).Type;
                 this._p1 = cmd.CreateParameter();
-                this._p2 = (IDbDataParameter)null;
+                this._p2 = null;
                 for (int index = 1; index <= 5; ++index)
                 {
-                    if (!cmd.Parameters.Contains(string.Format("@{0}_{1}", (object)str, (object)index)) && !cmd.Parameters.Contains(string.Format("@@{0}_{1}_FROM", (object)str, (object)index)))
+                    if (!cmd.Parameters.Contains(string.Format("@{0}_{1}", str, index)) && !cmd.Parameters.Contains(string.Format("@@{0}_{1}_FROM", str, index)))
                     {
-                        str = string.Format("@{0}_{1}", (object)str, (object)index);
+                        str = string.Format("@{0}_{1}", str, index);
                         break;
                     }
                 }
                 if (this._Statement == EPSSQLExpression.eSQLStatement.BTW)
-                    this._p1.ParameterName = string.Format("@{0}_{1}", (object)str, (object)"FROM");
+                    this._p1.ParameterName = string.Format("@{0}_{1}", str, "FROM");
                 else
-                    this._p1.ParameterName = string.Format("{0}", (object)str);
+                    this._p1.ParameterName = string.Format("{0}", str);
                 switch (type.Name)
                 {
                     case "Boolean":
@@ -356,7 +345,7 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
                         break;
                     case "DateTime":
                         this._p1.DbType = DbType.DateTime;
-                        this._PropertyValue1 = (object)DateTime.Parse(this._PropertyValue1.ToString());
+                        this._PropertyValue1 = DateTime.Parse(this._PropertyValue1.ToString());
                         break;
                     case "Decimal":
                         this._p1.DbType = DbType.Decimal;
@@ -378,16 +367,16 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
                         break;
                 }
                 this._p1.Value = this._PropertyValue1;
-                cmd.Parameters.Add((object)this._p1);
+                cmd.Parameters.Add(this._p1);
 
                 if (this._Statement == EPSSQLExpression.eSQLStatement.BTW)
                 {
                     this._p2 = cmd.CreateParameter();
-                    this._p2.ParameterName = string.Format("@{0}_{1}", (object)str, (object)"TO");
+                    this._p2.ParameterName = string.Format("@{0}_{1}", str, "TO");
                     this._p2.DbType = this._p1.DbType;
                     this._p2.Size = this._p1.Size;
                     this._p2.Value = this._PropertyValue2;
-                    cmd.Parameters.Add((object)this._p2);
+                    cmd.Parameters.Add(this._p2);
                 }
             }
         }
@@ -424,14 +413,13 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
                     break;
             }
             string str3 = Mapper == null ? this._PropertyName : Mapper.nameAsSQLColumn(this._PropertyName);
-            Type type = Mapper == null ? this._PropertyValue1.GetType() : Mapper.Fields.Find(new Predicate<EPSSQLMapperField>(this.predicateMapperField)).Type;
+            Type type = Mapper == null ? this._PropertyValue1.GetType() : Mapper.Fields.Find(this.predicateMapperField).Type;
             if (this._PropertyValue1 != DBNull.Value)
             {
                 switch (type.Name)
                 {
                     case "Boolean":
-                        object[] objArray1 = new object[] { str3, str2, this._p1.ParameterName };
-                        str1 = string.Format("({0}{1}{2})", objArray1);
+                        str1 = string.Format("({0}{1}{2})", str3, str2, this._p1.ParameterName);
                         break;
                     case "Byte":
                     case "DateTime":
@@ -447,13 +435,11 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
                             case EPSSQLExpression.eSQLStatement.LT:
                             case EPSSQLExpression.eSQLStatement.GE:
                             case EPSSQLExpression.eSQLStatement.GT:
-                                object[] objArray2 = new object[] { str3, str2, this._p1.ParameterName };
-                                str1 = string.Format("({0}{1}{2})", objArray2);
+                                str1 = string.Format("({0}{1}{2})", str3, str2, this._p1.ParameterName);
                                 break;
 
                             case EPSSQLExpression.eSQLStatement.BTW:
-                                object[] objArray3 = new object[] { str3, str2, this._p1.ParameterName, this._p2.ParameterName };
-                                str1 = string.Format("({0}{1}{2} AND {3})", objArray3);
+                                str1 = string.Format("({0}{1}{2} AND {3})", str3, str2, this._p1.ParameterName, this._p2.ParameterName);
                                 break;
                         }
                         break;
@@ -466,17 +452,15 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
                             case EPSSQLExpression.eSQLStatement.LT:
                             case EPSSQLExpression.eSQLStatement.GE:
                             case EPSSQLExpression.eSQLStatement.GT:
-                                object[] objArray4 = new object[] { str3, str2, this._p1.ParameterName };
-                                str1 = string.Format("({0}{1}{2})", objArray4);
+                                str1 = string.Format("({0}{1}{2})", str3, str2, this._p1.ParameterName);
                                 break;
 
                             case EPSSQLExpression.eSQLStatement.LIKE:
-                                object[] objArray5 = new object[] { str3, str2, this._p1.ParameterName };
-                                str1 = string.Format("({0}{1}'%'+{2}+'%')", objArray5);
+                                str1 = string.Format("({0}{1}'%'+{2}+'%')", str3, str2, this._p1.ParameterName);
                                 break;
 
                             case EPSSQLExpression.eSQLStatement.BTW:
-                                str1 = string.Format("({0}{1}{2} AND {3})", new object[] { str3, str2, this._p1.ParameterName, this._p2.ParameterName });
+                                str1 = string.Format("({0}{1}{2} AND {3})", str3, str2, this._p1.ParameterName, this._p2.ParameterName);
                                 break;
                         }
 
@@ -484,7 +468,7 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
                 }
             }
             else
-                str1 = string.Format("({0} IS {1}NULL)", str3, this._Statement.Equals((object)EPSSQLExpression.eSQLStatement.EQ) ? (object)string.Empty : (object)"NOT ");
+                str1 = string.Format("({0} IS {1}NULL)", str3, this._Statement.Equals(EPSSQLExpression.eSQLStatement.EQ) ? string.Empty : "NOT ");
 
             return str1;
         }
