@@ -97,40 +97,40 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
 
         internal string getSQLString(EPSSQLMapper Mapper, eDBTipo DBTipo)
         {
-            string str1 = "";
-            string str2 = "";
+            string strret = "";
+            string op = "";
             switch (this._Statement)
             {
                 case EPSSQLExpression.eSQLStatement.EQ:
-                    str2 = " = ";
+                    op = " = ";
                     break;
                 case EPSSQLExpression.eSQLStatement.NE:
-                    str2 = " <> ";
+                    op = " <> ";
                     break;
                 case EPSSQLExpression.eSQLStatement.LE:
-                    str2 = " <= ";
+                    op = " <= ";
                     break;
                 case EPSSQLExpression.eSQLStatement.LT:
-                    str2 = " < ";
+                    op = " < ";
                     break;
                 case EPSSQLExpression.eSQLStatement.GE:
-                    str2 = " >= ";
+                    op = " >= ";
                     break;
                 case EPSSQLExpression.eSQLStatement.GT:
-                    str2 = " > ";
+                    op = " > ";
                     break;
                 case EPSSQLExpression.eSQLStatement.LIKE:
-                    str2 = " LIKE ";
+                    op = " LIKE ";
                     break;
                 case EPSSQLExpression.eSQLStatement.BTW:
-                    str2 = " BETWEEN ";
+                    op = " BETWEEN ";
                     break;
             }
-            string str3 = Mapper == null ? this._PropertyName : Mapper.nameAsSQLColumn(this._PropertyName);
+            string column = Mapper == null ? this._PropertyName : Mapper.nameAsSQLColumn(this._PropertyName);
             switch ((Mapper == null || this._PropertyValue1 == DBNull.Value ? this._PropertyValue1.GetType() : Mapper.Fields.Find(this.predicateMapperField).Type).Name)
             {
                 case "Boolean":
-                    str1 = string.Format("({0}{1}{2})", str3, str2, (bool)this._PropertyValue1 ? 1 : 0);
+                    strret = string.Format("({0}{1}{2})", column, op, (bool)this._PropertyValue1 ? 1 : 0);
                     break;
                 case "DateTime":
                     switch (this._Statement)
@@ -145,41 +145,41 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
                                 case eDBTipo.SQL_SERVER:
                                 case eDBTipo.SQL_SERVER2012:
                                 case eDBTipo.SQL_SERVER2016:
-                                    str1 = string.Format("{0}{1}CONVERT(DATETIME,'{2}',103)", str3, str2, string.Format(CultureInfo.InvariantCulture, "{0:dd/MM/yyyy}", this._PropertyValue1));
+                                    strret = string.Format("{0}{1}CONVERT(DATETIME,'{2}',103)", column, op, string.Format(CultureInfo.InvariantCulture, "{0:dd/MM/yyyy}", this._PropertyValue1));
                                     break;
                                 case eDBTipo.MS_ACCESS:
-                                    str1 = string.Format("{0}{1}#{2}#", str3, str2, string.Format(CultureInfo.InvariantCulture, "{0:MM/dd/yyyy}", this._PropertyValue1));
+                                    strret = string.Format("{0}{1}#{2}#", column, op, string.Format(CultureInfo.InvariantCulture, "{0:MM/dd/yyyy}", this._PropertyValue1));
                                     break;
                             }
                             break;
                         case EPSSQLExpression.eSQLStatement.LT:
                             if (DBTipo == eDBTipo.MS_ACCESS)
                             {
-                                str1 = string.Format("{0}{1}#{2}#", str3, str2, string.Format(CultureInfo.InvariantCulture, "{0:MM/dd/yyyy}", this._PropertyValue1));
+                                strret = string.Format("{0}{1}#{2}#", column, op, string.Format(CultureInfo.InvariantCulture, "{0:MM/dd/yyyy}", this._PropertyValue1));
                             }
                             else if (DBTipo == eDBTipo.SQL_SERVER || DBTipo == eDBTipo.SQL_SERVER2012 || DBTipo == eDBTipo.SQL_SERVER2016)
-                                str1 = string.Format("{0}{1}CONVERT(DATETIME,'{2}',103)", str3, str2, string.Format(CultureInfo.InvariantCulture, "{0:dd/MM/yyyy}", this._PropertyValue1));
+                                strret = string.Format("{0}{1}CONVERT(DATETIME,'{2}',103)", column, op, string.Format(CultureInfo.InvariantCulture, "{0:dd/MM/yyyy}", this._PropertyValue1));
                             break;
                         case EPSSQLExpression.eSQLStatement.BTW:
                             if (DBTipo == eDBTipo.MS_ACCESS)
                             {
-                                str1 = string.Format("{0}{1}#{2}# AND #{3}#", str3, str2, string.Format(CultureInfo.InvariantCulture, "{0:MM/dd/yyyy}", this._PropertyValue1), string.Format(CultureInfo.InvariantCulture, "{0:MM/dd/yyyy}", this._PropertyValue2));
+                                strret = string.Format("{0}{1}#{2}# AND #{3}#", column, op, string.Format(CultureInfo.InvariantCulture, "{0:MM/dd/yyyy}", this._PropertyValue1), string.Format(CultureInfo.InvariantCulture, "{0:MM/dd/yyyy}", this._PropertyValue2));
                             }
                             else if (DBTipo == eDBTipo.SQL_SERVER || DBTipo == eDBTipo.SQL_SERVER2012 || DBTipo == eDBTipo.SQL_SERVER2016)
-                                str1 = string.Format("{0}{1}CONVERT(DATETIME,'{2}',103) AND CONVERT(DATETIME,'{3}',103)", str3, str2, string.Format(CultureInfo.InvariantCulture, "{0:dd/MM/yyyy}", this._PropertyValue1), string.Format(CultureInfo.InvariantCulture, "{0:dd/MM/yyyy}", this._PropertyValue2));
+                                strret = string.Format("{0}{1}CONVERT(DATETIME,'{2}',103) AND CONVERT(DATETIME,'{3}',103)", column, op, string.Format(CultureInfo.InvariantCulture, "{0:dd/MM/yyyy}", this._PropertyValue1), string.Format(CultureInfo.InvariantCulture, "{0:dd/MM/yyyy}", this._PropertyValue2));
 
                             break;
                     }
                     break;
                 case "DBNull":
-                    str1 = string.Format("({0} IS {1} NULL)", str3, this._Statement.Equals(EPSSQLExpression.eSQLStatement.EQ) ? "" : "NOT");
+                    strret = string.Format("({0} IS {1} NULL)", column, this._Statement.Equals(EPSSQLExpression.eSQLStatement.EQ) ? "" : "NOT");
                     break;
                 case "Byte":
                 case "Decimal":
                 case "Int16":
                 case "Int32":
                 case "Int64":
-                    str1 = string.Format(CultureInfo.InvariantCulture, this._Statement == EPSSQLExpression.eSQLStatement.BTW ? "({0}{1}{2} AND {3})" : "({0}{1}{2})", str3, str2, this._PropertyValue1, this._PropertyValue2);
+                    strret = string.Format(CultureInfo.InvariantCulture, this._Statement == EPSSQLExpression.eSQLStatement.BTW ? "({0}{1}{2} AND {3})" : "({0}{1}{2})", column, op, this._PropertyValue1, this._PropertyValue2);
                     break;
                 case "String":
                     switch (this._Statement)
@@ -190,57 +190,57 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
                         case EPSSQLExpression.eSQLStatement.LT:
                         case EPSSQLExpression.eSQLStatement.GE:
                         case EPSSQLExpression.eSQLStatement.GT:
-                            str1 = string.Format("({0}{1}'{2}')", str3, str2, Convert.ToString(this._PropertyValue1).Replace("'", "''"));
+                            strret = string.Format("({0}{1}'{2}')", column, op, Convert.ToString(this._PropertyValue1).Replace("'", "''"));
                             break;
 
                         case EPSSQLExpression.eSQLStatement.LIKE:
-                            str1 = string.Format("({0}{1}'%{2}%')", str3, str2, Convert.ToString(this._PropertyValue1).Replace("'", "''"));
+                            strret = string.Format("({0}{1}'%{2}%')", column, op, Convert.ToString(this._PropertyValue1).Replace("'", "''"));
                             break;
 
                         case EPSSQLExpression.eSQLStatement.BTW:
-                            str1 = string.Format("({0}{1}'{2}' AND '{3}')", str3, str2, Convert.ToString(this._PropertyValue1).Replace("'", "''"), Convert.ToString(this._PropertyValue2).Replace("'", "''"));
+                            strret = string.Format("({0}{1}'{2}' AND '{3}')", column, op, Convert.ToString(this._PropertyValue1).Replace("'", "''"), Convert.ToString(this._PropertyValue2).Replace("'", "''"));
                             break;
                     }
                     break;
             }
-            return str1;
+            return strret;
         }
 
         public string getSQLString(eDBTipo DBTipo)
         {
-            string str1 = "";
-            string str2 = "";
+            string strret = "";
+            string op = "";
             switch (this._Statement)
             {
                 case EPSSQLExpression.eSQLStatement.EQ:
-                    str2 = " = ";
+                    op = " = ";
                     break;
                 case EPSSQLExpression.eSQLStatement.NE:
-                    str2 = " <> ";
+                    op = " <> ";
                     break;
                 case EPSSQLExpression.eSQLStatement.LE:
-                    str2 = " <= ";
+                    op = " <= ";
                     break;
                 case EPSSQLExpression.eSQLStatement.LT:
-                    str2 = " < ";
+                    op = " < ";
                     break;
                 case EPSSQLExpression.eSQLStatement.GE:
-                    str2 = " >= ";
+                    op = " >= ";
                     break;
                 case EPSSQLExpression.eSQLStatement.GT:
-                    str2 = " > ";
+                    op = " > ";
                     break;
                 case EPSSQLExpression.eSQLStatement.LIKE:
-                    str2 = " LIKE ";
+                    op = " LIKE ";
                     break;
                 case EPSSQLExpression.eSQLStatement.BTW:
-                    str2 = " BETWEEN ";
+                    op = " BETWEEN ";
                     break;
             }
             switch (this._PropertyValue1.GetType().Name)
             {
                 case "Boolean":
-                    str1 = string.Format("({0}{1}{2})", this._PropertyName, str2, (bool)this._PropertyValue1 ? 1 : 0);
+                    strret = string.Format("({0}{1}{2})", this._PropertyName, op, (bool)this._PropertyValue1 ? 1 : 0);
                     break;
                 case "DateTime":
                     switch (this._Statement)
@@ -255,42 +255,42 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
                                 case eDBTipo.SQL_SERVER:
                                 case eDBTipo.SQL_SERVER2012:
                                 case eDBTipo.SQL_SERVER2016:
-                                    str1 = string.Format("{0}{1}CONVERT(DATETIME,'{2}',103)", this._PropertyName, str2, string.Format(CultureInfo.InvariantCulture, "{0:dd/MM/yyyy}", this._PropertyValue1));
+                                    strret = string.Format("{0}{1}CONVERT(DATETIME,'{2}',103)", this._PropertyName, op, string.Format(CultureInfo.InvariantCulture, "{0:dd/MM/yyyy}", this._PropertyValue1));
                                     break;
                                 case eDBTipo.MS_ACCESS:
-                                    str1 = string.Format("{0}{1}#{2}#", this._PropertyName, str2, string.Format(CultureInfo.InvariantCulture, "{0:MM/dd/yyyy}", this._PropertyValue1));
+                                    strret = string.Format("{0}{1}#{2}#", this._PropertyName, op, string.Format(CultureInfo.InvariantCulture, "{0:MM/dd/yyyy}", this._PropertyValue1));
                                     break;
                             }
                             break;
                         case EPSSQLExpression.eSQLStatement.LT:
                             if (DBTipo == eDBTipo.MS_ACCESS)
                             {
-                                str1 = string.Format("{0}{1}#{2}#", this._PropertyName, str2, string.Format(CultureInfo.InvariantCulture, "{0:MM/dd/yyyy}", this._PropertyValue1));
+                                strret = string.Format("{0}{1}#{2}#", this._PropertyName, op, string.Format(CultureInfo.InvariantCulture, "{0:MM/dd/yyyy}", this._PropertyValue1));
                             }
                             else if (DBTipo == eDBTipo.SQL_SERVER || DBTipo == eDBTipo.SQL_SERVER2012 || DBTipo == eDBTipo.SQL_SERVER2016)
-                                str1 = string.Format("{0}{1}CONVERT(DATETIME,'{2}',103)", this._PropertyName, str2, string.Format(CultureInfo.InvariantCulture, "{0:dd/MM/yyyy}", this._PropertyValue1));
+                                strret = string.Format("{0}{1}CONVERT(DATETIME,'{2}',103)", this._PropertyName, op, string.Format(CultureInfo.InvariantCulture, "{0:dd/MM/yyyy}", this._PropertyValue1));
 
                             break;
                         case EPSSQLExpression.eSQLStatement.BTW:
                             if (DBTipo == eDBTipo.MS_ACCESS)
                             {
-                                str1 = string.Format("{0}{1}#{2}# AND #{3}#", this._PropertyName, str2, string.Format(CultureInfo.InvariantCulture, "{0:MM/dd/yyyy}", this._PropertyValue1), string.Format(CultureInfo.InvariantCulture, "{0:MM/dd/yyyy}", this._PropertyValue2));
+                                strret = string.Format("{0}{1}#{2}# AND #{3}#", this._PropertyName, op, string.Format(CultureInfo.InvariantCulture, "{0:MM/dd/yyyy}", this._PropertyValue1), string.Format(CultureInfo.InvariantCulture, "{0:MM/dd/yyyy}", this._PropertyValue2));
                             }
                             else if (DBTipo == eDBTipo.SQL_SERVER || DBTipo == eDBTipo.SQL_SERVER2012 || DBTipo == eDBTipo.SQL_SERVER2016)
-                                str1 = string.Format("{0}{1}CONVERT(DATETIME,'{2}',103) AND CONVERT(DATETIME,'{3}',103)", this._PropertyName, str2, string.Format(CultureInfo.InvariantCulture, "{0:dd/MM/yyyy}", this._PropertyValue1), string.Format(CultureInfo.InvariantCulture, "{0:dd/MM/yyyy}", this._PropertyValue2));
+                                strret = string.Format("{0}{1}CONVERT(DATETIME,'{2}',103) AND CONVERT(DATETIME,'{3}',103)", this._PropertyName, op, string.Format(CultureInfo.InvariantCulture, "{0:dd/MM/yyyy}", this._PropertyValue1), string.Format(CultureInfo.InvariantCulture, "{0:dd/MM/yyyy}", this._PropertyValue2));
 
                             break;
                     }
                     break;
                 case "DBNull":
-                    str1 = string.Format("({0} IS {1} NULL)", this._PropertyName, this._Statement.Equals(EPSSQLExpression.eSQLStatement.EQ) ? "" : "NOT");
+                    strret = string.Format("({0} IS {1} NULL)", this._PropertyName, this._Statement.Equals(EPSSQLExpression.eSQLStatement.EQ) ? "" : "NOT");
                     break;
                 case "Byte":
                 case "Decimal":
                 case "Int16":
                 case "Int32":
                 case "Int64":
-                    str1 = string.Format(CultureInfo.InvariantCulture, this._Statement == EPSSQLExpression.eSQLStatement.BTW ? "({0}{1}{2} AND {3})" : "({0}{1}{2})", this._PropertyName, str2, this._PropertyValue1, this._PropertyValue2);
+                    strret = string.Format(CultureInfo.InvariantCulture, this._Statement == EPSSQLExpression.eSQLStatement.BTW ? "({0}{1}{2} AND {3})" : "({0}{1}{2})", this._PropertyName, op, this._PropertyValue1, this._PropertyValue2);
                     break;
                 case "String":
                     switch (this._Statement)
@@ -301,42 +301,42 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
                         case EPSSQLExpression.eSQLStatement.LT:
                         case EPSSQLExpression.eSQLStatement.GE:
                         case EPSSQLExpression.eSQLStatement.GT:
-                            str1 = string.Format("({0}{1}'{2}')", this._PropertyName, str2, Convert.ToString(this._PropertyValue1).Replace("'", "''"));
+                            strret = string.Format("({0}{1}'{2}')", this._PropertyName, op, Convert.ToString(this._PropertyValue1).Replace("'", "''"));
                             break;
 
                         case EPSSQLExpression.eSQLStatement.LIKE:
-                            str1 = string.Format("({0}{1}'%{2}%')", this._PropertyName, str2, Convert.ToString(this._PropertyValue1).Replace("'", "''"));
+                            strret = string.Format("({0}{1}'%{2}%')", this._PropertyName, op, Convert.ToString(this._PropertyValue1).Replace("'", "''"));
                             break;
 
                         case EPSSQLExpression.eSQLStatement.BTW:
-                            str1 = string.Format("({0}{1}'{2}' AND '{3}')", this._PropertyName, str2, Convert.ToString(this._PropertyValue1).Replace("'", "''"), Convert.ToString(this._PropertyValue2).Replace("'", "''"));
+                            strret = string.Format("({0}{1}'{2}' AND '{3}')", this._PropertyName, op, Convert.ToString(this._PropertyValue1).Replace("'", "''"), Convert.ToString(this._PropertyValue2).Replace("'", "''"));
                             break;
                     }
                     break;
             }
-            return str1;
+            return strret;
         }
 
         internal void createSQLParameters(EPSSQLMapper Mapper, IDbCommand cmd)
         {
             if (this._PropertyValue1 != DBNull.Value)
             {
-                string str = Mapper == null ? this._PropertyName : Mapper.nameAsSQLColumnAlias(this._PropertyName);
+                string paramName = Mapper == null ? this._PropertyName : Mapper.nameAsSQLColumnAlias(this._PropertyName);
                 Type type = Mapper == null ? this._PropertyValue1.GetType() : Mapper.Fields.Find(this.predicateMapperField).Type;
                 this._p1 = cmd.CreateParameter();
                 this._p2 = null;
                 for (int index = 1; index <= 5; ++index)
                 {
-                    if (!cmd.Parameters.Contains(string.Format("@{0}_{1}", str, index)) && !cmd.Parameters.Contains(string.Format("@@{0}_{1}_FROM", str, index)))
+                    if (!cmd.Parameters.Contains(string.Format("@{0}_{1}", paramName, index)) && !cmd.Parameters.Contains(string.Format("@@{0}_{1}_FROM", paramName, index)))
                     {
-                        str = string.Format("@{0}_{1}", str, index);
+                        paramName = string.Format("@{0}_{1}", paramName, index);
                         break;
                     }
                 }
                 if (this._Statement == EPSSQLExpression.eSQLStatement.BTW)
-                    this._p1.ParameterName = string.Format("@{0}_{1}", str, "FROM");
+                    this._p1.ParameterName = string.Format("@{0}_{1}", paramName, "FROM");
                 else
-                    this._p1.ParameterName = string.Format("{0}", str);
+                    this._p1.ParameterName = string.Format("{0}", paramName);
                 switch (type.Name)
                 {
                     case "Boolean":
@@ -372,7 +372,7 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
                 if (this._Statement == EPSSQLExpression.eSQLStatement.BTW)
                 {
                     this._p2 = cmd.CreateParameter();
-                    this._p2.ParameterName = string.Format("@{0}_{1}", str, "TO");
+                    this._p2.ParameterName = string.Format("@{0}_{1}", paramName, "TO");
                     this._p2.DbType = this._p1.DbType;
                     this._p2.Size = this._p1.Size;
                     this._p2.Value = this._PropertyValue2;
@@ -383,43 +383,43 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
 
         internal string getParamSQLString(EPSSQLMapper Mapper)
         {
-            string str1 = "";
-            string str2 = "";
+            string strret = "";
+            string op = "";
             switch (this._Statement)
             {
                 case EPSSQLExpression.eSQLStatement.EQ:
-                    str2 = " = ";
+                    op = " = ";
                     break;
                 case EPSSQLExpression.eSQLStatement.NE:
-                    str2 = " <> ";
+                    op = " <> ";
                     break;
                 case EPSSQLExpression.eSQLStatement.LE:
-                    str2 = " <= ";
+                    op = " <= ";
                     break;
                 case EPSSQLExpression.eSQLStatement.LT:
-                    str2 = " < ";
+                    op = " < ";
                     break;
                 case EPSSQLExpression.eSQLStatement.GE:
-                    str2 = " >= ";
+                    op = " >= ";
                     break;
                 case EPSSQLExpression.eSQLStatement.GT:
-                    str2 = " > ";
+                    op = " > ";
                     break;
                 case EPSSQLExpression.eSQLStatement.LIKE:
-                    str2 = " LIKE ";
+                    op = " LIKE ";
                     break;
                 case EPSSQLExpression.eSQLStatement.BTW:
-                    str2 = " BETWEEN ";
+                    op = " BETWEEN ";
                     break;
             }
-            string str3 = Mapper == null ? this._PropertyName : Mapper.nameAsSQLColumn(this._PropertyName);
+            string column = Mapper == null ? this._PropertyName : Mapper.nameAsSQLColumn(this._PropertyName);
             Type type = Mapper == null ? this._PropertyValue1.GetType() : Mapper.Fields.Find(this.predicateMapperField).Type;
             if (this._PropertyValue1 != DBNull.Value)
             {
                 switch (type.Name)
                 {
                     case "Boolean":
-                        str1 = string.Format("({0}{1}{2})", str3, str2, this._p1.ParameterName);
+                        strret = string.Format("({0}{1}{2})", column, op, this._p1.ParameterName);
                         break;
                     case "Byte":
                     case "DateTime":
@@ -435,11 +435,11 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
                             case EPSSQLExpression.eSQLStatement.LT:
                             case EPSSQLExpression.eSQLStatement.GE:
                             case EPSSQLExpression.eSQLStatement.GT:
-                                str1 = string.Format("({0}{1}{2})", str3, str2, this._p1.ParameterName);
+                                strret = string.Format("({0}{1}{2})", column, op, this._p1.ParameterName);
                                 break;
 
                             case EPSSQLExpression.eSQLStatement.BTW:
-                                str1 = string.Format("({0}{1}{2} AND {3})", str3, str2, this._p1.ParameterName, this._p2.ParameterName);
+                                strret = string.Format("({0}{1}{2} AND {3})", column, op, this._p1.ParameterName, this._p2.ParameterName);
                                 break;
                         }
                         break;
@@ -452,15 +452,15 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
                             case EPSSQLExpression.eSQLStatement.LT:
                             case EPSSQLExpression.eSQLStatement.GE:
                             case EPSSQLExpression.eSQLStatement.GT:
-                                str1 = string.Format("({0}{1}{2})", str3, str2, this._p1.ParameterName);
+                                strret = string.Format("({0}{1}{2})", column, op, this._p1.ParameterName);
                                 break;
 
                             case EPSSQLExpression.eSQLStatement.LIKE:
-                                str1 = string.Format("({0}{1}'%'+{2}+'%')", str3, str2, this._p1.ParameterName);
+                                strret = string.Format("({0}{1}'%'+{2}+'%')", column, op, this._p1.ParameterName);
                                 break;
 
                             case EPSSQLExpression.eSQLStatement.BTW:
-                                str1 = string.Format("({0}{1}{2} AND {3})", str3, str2, this._p1.ParameterName, this._p2.ParameterName);
+                                strret = string.Format("({0}{1}{2} AND {3})", column, op, this._p1.ParameterName, this._p2.ParameterName);
                                 break;
                         }
 
@@ -468,9 +468,9 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
                 }
             }
             else
-                str1 = string.Format("({0} IS {1}NULL)", str3, this._Statement.Equals(EPSSQLExpression.eSQLStatement.EQ) ? string.Empty : "NOT ");
+                strret = string.Format("({0} IS {1}NULL)", column, this._Statement.Equals(EPSSQLExpression.eSQLStatement.EQ) ? string.Empty : "NOT ");
 
-            return str1;
+            return strret;
         }
 
         private enum eSQLStatement
