@@ -429,7 +429,7 @@ namespace ZALVATIA.Data.Core.EF
             {
                 if (entityToUpdate is IEFEntityLogical entLogical)
                 {
-                    IAuthIdentity authIdentity = _httpContextAccessor?.GetZALVATIAIdentity() ?? new Auth.Shared.Models.AuthIdentity(); ;
+                    IAuthIdentity authIdentity = _httpContextAccessor?.GetZALVATIAIdentity() ?? new Auth.Shared.Models.AuthIdentity();
                     entLogical.DBDEL = true;
                     if (authIdentity.IsAuthenticated)
                     {

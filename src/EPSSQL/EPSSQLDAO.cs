@@ -12,14 +12,14 @@ namespace ZALVATIA.Data.Core.EPSSQL
     public class EPSSQLDAO
     {
         #region private fields...
-        private ZALVATIA.Data.Core.EPSSQL.SQL.eDBTipo _DBTipo;
+        private eDBTipo _DBTipo;
         private string _ConnString = "";
         private bool _WebMode;
         private EPSSQLCollection _lDomain;
         private EPSSQLDBAdapter _Adapter;
         #endregion
         #region constructors...
-        public EPSSQLDAO(ZALVATIA.Data.Core.EPSSQL.SQL.eDBTipo ConnTipo, string ConnString, bool WebMode)
+        public EPSSQLDAO(eDBTipo ConnTipo, string ConnString, bool WebMode)
         {
             _DBTipo = ConnTipo;
             _ConnString = ConnString;
@@ -79,7 +79,7 @@ namespace ZALVATIA.Data.Core.EPSSQL
             EPSSQLEntity result = null;
             EPSSQLCollection _list;
             EPSSQLQuery q = getQuery(EPSSQLCollectionEntityType);
-            q.addWhere(ZALVATIA.Data.Core.EPSSQL.SQL.EPSSQLExpression.EQ(_lDomain.getMapper(EPSSQLCollectionEntityType).ID.Alias, ID));
+            q.addWhere(EPSSQLExpression.EQ(_lDomain.getMapper(EPSSQLCollectionEntityType).ID.Alias, ID));
             _list = q.select(true, null, null);
 
             //se il risultato è uno prendo l' entità.

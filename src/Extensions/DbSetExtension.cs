@@ -138,7 +138,6 @@ namespace ZALVATIA.Data.Core.Extensions
         /// <param name="ID">ID dell' entita da cancellare.</param>
         public static async Task<bool> Delete<T>(this DbSet<T> set, int ID) where T : ZALVATIAEntityBase
         {
-            bool result = false;
             T _entity = default;
 
             _entity = await set.FindAsync(new List<object>() { ID }.ToArray());

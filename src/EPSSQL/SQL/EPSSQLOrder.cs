@@ -15,9 +15,9 @@ namespace ZALVATIA.Data.Core.EPSSQL.SQL
 
         internal string getSQL(EPSSQLMapper Mapper) => this.getSQL(Mapper, false);
 
-        internal string getSQL(EPSSQLMapper Mapper, bool UseAlias) => string.Format("{0} {1}", Mapper == (EPSSQLMapper)null ? (object)this._PropertyName : (!UseAlias ? (object)Mapper.nameAsSQLColumn(this._PropertyName) : (object)Mapper.nameAsSQLColumnAlias(this._PropertyName)), this._OrderType == EPSSQLOrder.eOrderType.ASC ? (object)"ASC" : (object)"DESC");
+        internal string getSQL(EPSSQLMapper Mapper, bool UseAlias) => string.Format("{0} {1}", Mapper == null ? this._PropertyName : (!UseAlias ? Mapper.nameAsSQLColumn(this._PropertyName) : Mapper.nameAsSQLColumnAlias(this._PropertyName)), this._OrderType == EPSSQLOrder.eOrderType.ASC ? "ASC" : "DESC");
 
-        internal string getSQL() => this.getSQL((EPSSQLMapper)null);
+        internal string getSQL() => this.getSQL(null);
 
         public enum eOrderType
         {
